@@ -101,7 +101,7 @@ namespace NewFirearms {
             reader.Get(out byte gotSomething);
             ReadJamState(gun, reader);
 
-            BatteryState batteryState = BatteryNetwork.Read(reader);
+            List<BatteryCell> batteryState = BatteryNetwork.Read(reader);
             gun.SetBatteryState(batteryState);
             ReadTetherState(gun, reader);
             // The flashlight stays off on a gun that has none, even if the packet says on.

@@ -7,8 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.Rendering.Universal.Internal;
-using HarmonyLib.Tools;
 using CUCoreLib.Helpers;
 using GunMinigame;
 using System.IO.Compression;

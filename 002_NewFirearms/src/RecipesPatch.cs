@@ -1,4 +1,4 @@
-using CUCore;
+using CUCoreLib;
 using HarmonyLib;
 using System.Collections.Generic;
 using UnityEngine;
@@ -81,7 +81,7 @@ namespace NewFirearms
 						return;
 					}
 
-					if(!gun.GetComponent<ValradexGun>().IsReady()) {
+					if(!gun.GetComponent<RshGun>().IsReady()) {
 						Debug.Log(ModLocale.Get("newfirearms.command.suicide.notReady"));
 						return;
 					}

@@ -1,0 +1,4 @@
+// Stand-in for the Unity engine: the base of the UI components (UnityEngine.EventSystems).
+namespace UnityEngine.EventSystems;
+
+public abstract class UIBehaviour : MonoBehaviour { }

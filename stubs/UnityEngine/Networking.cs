@@ -1,0 +1,94 @@
+// Stand-in for the Unity engine: UnityWebRequest and its download handlers (file:// only; no network).
+using System;
+using System.IO;
+using System.Text;
+
+namespace UnityEngine.Networking;
+
+public sealed class UnityWebRequestAsyncOperation : AsyncOperation
+{
+    public UnityWebRequest webRequest { get; internal set; }
+}
+
+public class UnityWebRequest : IDisposable
+{
+    public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+
+    private UnityWebRequestAsyncOperation operation;
+
+    public UnityWebRequest(string url) => this.url = url;
+
+    public string url { get; set; }
+    public Result result { get; private set; } = Result.InProgress;
+    public string error { get; private set; }
+    public bool isDone => result != Result.InProgress;
+    public DownloadHandler downloadHandler { get; set; }
+
+    public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri) { downloadHandler = new DownloadHandlerBuffer() };
+
+    // Completes on a later frame: reads a file:// URI, fails on anything else.
+    public UnityWebRequestAsyncOperation SendWebRequest()
+    {
+        if (operation != null) throw new InvalidOperationException("UnityWebRequest has already been sent; requests cannot be reused.");
+        operation = new UnityWebRequestAsyncOperation { webRequest = this };
+        EngineLoop.pendingOperations.Add((Time.frameCount, Finish));
+        return operation;
+    }
+
+    private void Finish()
+    {
+        result = Result.ConnectionError;
+        if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri) || !uri.IsFile)
+            error = "Cannot connect to destination host: no network in the stand-in (" + url + ")";
+        else if (!File.Exists(uri.LocalPath))
+            error = "Cannot connect to destination host: " + uri.LocalPath;
+        else
+        {
+            try
+            {
+                downloadHandler?.Receive(File.ReadAllBytes(uri.LocalPath), uri.LocalPath);
+                result = Result.Success;
+            }
+            catch (Exception e) { error = "Cannot read " + uri.LocalPath + ": " + e.Message; }
+        }
+        if (downloadHandler != null) downloadHandler.isDone = true;
+        operation.Complete();
+    }
+
+    public void Dispose() => downloadHandler?.Dispose();
+}
+
+public class DownloadHandler : IDisposable
+{
+    public byte[] data { get; private set; }
+    public string text => data == null ? null : Encoding.UTF8.GetString(data);
+    public bool isDone { get; internal set; }
+
+    internal virtual void Receive(byte[] bytes, string path) => data = bytes;
+    public virtual void Dispose() { }
+}
+
+public sealed class DownloadHandlerBuffer : DownloadHandler { }
+
+public sealed class DownloadHandlerAudioClip : DownloadHandler
+{
+    public DownloadHandlerAudioClip(string url, AudioType audioType) { }
+
+    public AudioClip audioClip { get; private set; }
+
+    // No decoding: a clip named after the file, its length taken from the byte count (16-bit mono, 44.1 kHz).
+    internal override void Receive(byte[] bytes, string path)
+    {
+        base.Receive(bytes, path);
+        audioClip = AudioClip.Create(Path.GetFileNameWithoutExtension(path), Math.Max(1, bytes.Length / 2), 1, 44100, false);
+    }
+
+    public static AudioClip GetContent(UnityWebRequest www) =>
+        www.result == UnityWebRequest.Result.Success ? (www.downloadHandler as DownloadHandlerAudioClip)?.audioClip : null;
+}
+
+public static class UnityWebRequestMultimedia
+{
+    public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) =>
+        new UnityWebRequest(uri) { downloadHandler = new DownloadHandlerAudioClip(uri, audioType) };
+}

@@ -1,0 +1,142 @@
+// Stand-in for the Unity engine: Object (fake null, Destroy, Instantiate, Find) and ScriptableObject.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine;
+
+public class Object
+{
+    // Every object in creation order; destroyed ones are dropped at the end of a frame.
+    internal static readonly List<Object> all = new List<Object>();
+    private static int nextId;
+    private int instanceId;
+    private string objectName = "";
+    internal bool destroyed;
+
+    public Object() => Register();
+
+    internal void Register()
+    {
+        instanceId = ++nextId;
+        destroyed = false;
+        all.Add(this);
+    }
+
+    public virtual string name { get => objectName; set => objectName = value; }
+    public int GetInstanceID() => instanceId;
+    public override string ToString() => $"{name} ({GetType().FullName})";
+
+    // Unity's "fake null": a destroyed object compares equal to null.
+    internal static bool Alive(Object o) => o is not null && !o.destroyed;
+    public static implicit operator bool(Object o) => Alive(o);
+    public static bool operator ==(Object a, Object b) => Alive(a) || Alive(b) ? ReferenceEquals(a, b) : true;
+    public static bool operator !=(Object a, Object b) => !(a == b);
+    public override bool Equals(object other) => other is Object o ? this == o : other is null && destroyed;
+    public override int GetHashCode() => instanceId;
+
+    public static void Destroy(Object obj) => Destroy(obj, 0f);
+    public static void Destroy(Object obj, float t)
+    {
+        if (!Alive(obj)) return;
+        if (t > 0f) EngineLoop.delayedDestroys.Add((obj, Time.timeD + t));
+        else EngineLoop.pendingDestroys.Add(obj);
+    }
+    public static void DestroyImmediate(Object obj) { if (Alive(obj)) obj.DestroyNow(); }
+    internal virtual void DestroyNow() => destroyed = true;
+
+    public static void DontDestroyOnLoad(Object target)
+    {
+        GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+        if (Alive(go) && !go.IsAsset) go.Root.dontDestroy = true;
+    }
+
+    internal virtual bool InScene => true;
+    public static T[] FindObjectsOfType<T>() where T : Object => all.ToArray().OfType<T>().Where(o => !o.destroyed && o.InScene).ToArray();
+    public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+
+    public static Object Instantiate(Object original) => Clone(original, null, null, null);
+    public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, null, null);
+    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, position, rotation);
+    public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null);
+    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null, null);
+    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, position, rotation);
+
+    // A GameObject is copied with its children and components (member-wise), then woken as a scene object.
+    private static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation)
+    {
+        if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
+        GameObject source = original as GameObject ?? (original as Component)?.gameObject;
+        if (source is null)
+        {
+            var copy = (Object)original.MemberwiseClone();
+            copy.Register();
+            copy.ResetClone();
+            copy.name = original.name + "(Clone)";
+            return copy;
+        }
+        var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
+        GameObject root = CloneTree(source, map);
+        root.name = source.name + "(Clone)";
+        root.ownScene = SceneManager.GetActiveScene();
+        Transform t = root.transform, s = source.transform;
+        if (parent is not null) t.Link(parent);
+        else { t.localPosition = s.position; t.localRotation = s.rotation; t.localScale = s.lossyScale; }
+        if (position.HasValue) { t.position = position.Value; t.rotation = rotation.Value; }
+        foreach (Object clone in map.Values) if (clone is MonoBehaviour) Rebind(clone, map);
+        if (root.IsLive) root.Activate();
+        return map[original];
+    }
+
+    private static GameObject CloneTree(GameObject source, Dictionary<Object, Object> map)
+    {
+        var go = (GameObject)source.MemberwiseClone();
+        go.Register();
+        go.isAsset = go.dontDestroy = false;
+        go.components = new List<Component>();
+        map[source] = go;
+        foreach (Component c in source.components)
+        {
+            var copy = (Component)c.MemberwiseClone();
+            copy.Register();
+            copy.ResetClone();
+            map[c] = go.Attach(copy);
+        }
+        go.transform = (Transform)map[source.transform];
+        foreach (Transform child in source.transform.children) CloneTree(child.gameObject, map).transform.Link(go.transform);
+        return go;
+    }
+
+    private static readonly Dictionary<Type, FieldInfo[]> objectFields = new Dictionary<Type, FieldInfo[]>();
+
+    // Fields that point into the copied hierarchy are pointed at the copy's counterpart.
+    private static void Rebind(Object clone, Dictionary<Object, Object> map)
+    {
+        Type type = clone.GetType();
+        if (!objectFields.TryGetValue(type, out FieldInfo[] fields))
+        {
+            var found = new List<FieldInfo>();
+            for (Type t = type; t != typeof(MonoBehaviour); t = t.BaseType)
+                found.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                    .Where(f => typeof(Object).IsAssignableFrom(f.FieldType)));
+            objectFields[type] = fields = found.ToArray();
+        }
+        foreach (FieldInfo f in fields)
+            if (f.GetValue(clone) is Object value && map.TryGetValue(value, out Object counterpart)) f.SetValue(clone, counterpart);
+    }
+
+    internal virtual void ResetClone() { }
+}
+
+public class ScriptableObject : Object
+{
+    public static T CreateInstance<T>() where T : ScriptableObject
+    {
+        T so = (T)Activator.CreateInstance(typeof(T), true);
+        foreach (string message in new[] { "Awake", "OnEnable" })
+            if (Messages.Find(typeof(T), message) is { } m) Messages.Call(m, so);
+        return so;
+    }
+}

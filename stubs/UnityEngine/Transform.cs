@@ -1,0 +1,154 @@
+// Stand-in for the Unity engine: Transform and RectTransform (world values derived from the parent chain).
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine;
+
+public enum Space { World, Self }
+
+public class Transform : Component, IEnumerable
+{
+    internal Transform parentRaw;
+    internal List<Transform> children = new List<Transform>();
+    private Vector3 localPos;
+    private Quaternion localRot = Quaternion.identity;
+    private Vector3 localScl = Vector3.one;
+
+    internal Transform() { }
+
+    internal override void ResetClone()
+    {
+        parentRaw = null;
+        children = new List<Transform>();
+    }
+
+    public Vector3 localPosition { get => localPos; set => localPos = value; }
+    public Quaternion localRotation { get => localRot; set => localRot = value; }
+    public Vector3 localScale { get => localScl; set => localScl = value; }
+    public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
+
+    public Vector3 position
+    {
+        get => parentRaw is null ? localPos : parentRaw.TransformPoint(localPos);
+        set => localPos = parentRaw is null ? value : parentRaw.InverseTransformPoint(value);
+    }
+    public Quaternion rotation
+    {
+        get => parentRaw is null ? localRot : parentRaw.rotation * localRot;
+        set => localRot = parentRaw is null ? value : Quaternion.Inverse(parentRaw.rotation) * value;
+    }
+    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+    public Vector3 lossyScale => parentRaw is null ? localScl : Vector3.Scale(parentRaw.lossyScale, localScl);
+
+    // Setting right or up turns the object about z (2D).
+    public Vector3 right
+    {
+        get => rotation * Vector3.right;
+        set => rotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(value.y, value.x) * Mathf.Rad2Deg);
+    }
+    public Vector3 up
+    {
+        get => rotation * Vector3.up;
+        set => rotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(-value.x, value.y) * Mathf.Rad2Deg);
+    }
+    public Vector3 forward => rotation * Vector3.forward;
+
+    public Transform parent { get => parentRaw; set => SetParent(value, true); }
+    public Transform root { get { Transform t = this; while (t.parentRaw is not null) t = t.parentRaw; return t; } }
+    public int childCount => children.Count;
+    public Transform GetChild(int index) => children[index];
+    public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
+
+    public void SetParent(Transform parent) => SetParent(parent, true);
+    public void SetParent(Transform parent, bool worldPositionStays)
+    {
+        if (ReferenceEquals(parent, parentRaw)) return;
+        for (Transform t = parent; t is not null; t = t.parentRaw) if (ReferenceEquals(t, this)) return;
+        Vector3 wp = position, ws = lossyScale;
+        Quaternion wr = rotation;
+        GameObject g = gameObject;
+        bool wasLive = g.IsLive, asset = g.IsAsset, keep = g.Root.dontDestroy;
+        SceneManagement.Scene scene = g.scene;
+        Link(parent);
+        if (parent is null) { g.ownScene = scene; g.isAsset = asset; g.dontDestroy = keep; }
+        if (worldPositionStays)
+        {
+            position = wp;
+            rotation = wr;
+            localScale = parent is null ? ws : Divide(ws, parent.lossyScale);
+        }
+        if (wasLive == g.IsLive) return;
+        if (wasLive) g.Deactivate(); else g.Activate();
+    }
+
+    internal void Link(Transform parent)
+    {
+        if (parentRaw is not null) parentRaw.children.RemoveAll(c => ReferenceEquals(c, this));
+        parentRaw = parent;
+        parent?.children.Add(this);
+    }
+
+    public void DetachChildren() { foreach (Transform child in children.ToArray()) child.SetParent(null, true); }
+
+    public Transform Find(string n)
+    {
+        Transform current = this;
+        foreach (string part in n.Split('/'))
+            if ((current = current.children.FirstOrDefault(c => c.gameObject.name == part)) is null) return null;
+        return current;
+    }
+
+    public bool IsChildOf(Transform parent)
+    {
+        for (Transform t = this; t is not null; t = t.parentRaw) if (ReferenceEquals(t, parent)) return true;
+        return false;
+    }
+
+    private static Vector3 Divide(Vector3 a, Vector3 b) =>
+        new Vector3(b.x != 0f ? a.x / b.x : 0f, b.y != 0f ? a.y / b.y : 0f, b.z != 0f ? a.z / b.z : 0f);
+
+    public Vector3 TransformPoint(Vector3 point)
+    {
+        Vector3 p = localPos + localRot * Vector3.Scale(localScl, point);
+        return parentRaw is null ? p : parentRaw.TransformPoint(p);
+    }
+    public Vector3 InverseTransformPoint(Vector3 point)
+    {
+        Vector3 p = parentRaw is null ? point : parentRaw.InverseTransformPoint(point);
+        return Divide(Quaternion.Inverse(localRot) * (p - localPos), localScl);
+    }
+    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
+    public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
+
+    public void Translate(Vector3 translation, Space relativeTo = Space.Self) =>
+        position += relativeTo == Space.World ? translation : TransformDirection(translation);
+    public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
+    {
+        if (relativeTo == Space.Self) localRot = localRot * Quaternion.Euler(eulers);
+        else rotation = Quaternion.Euler(eulers) * rotation;
+    }
+    public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle));
+}
+
+public sealed class RectTransform : Transform
+{
+    internal RectTransform() { }
+
+    public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+    public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+    public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+    public Vector2 anchoredPosition { get; set; }
+    public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
+
+    // The size is the anchors' share of the parent rect plus sizeDelta; the rect is relative to the pivot.
+    public Rect rect
+    {
+        get
+        {
+            Vector2 size = sizeDelta;
+            if (parentRaw is RectTransform p) size += Vector2.Scale(p.rect.size, anchorMax - anchorMin);
+            return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
+        }
+    }
+}
