@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace NewFirearms.Tests;
+
+/// <summary>
+/// One game per test process, started as the example starts it: a game folder with the built
+/// plug-ins, the shipped content and the extra content below, loaded through the loader stand-in,
+/// then the game boots. Everything logged is kept in Logs.
+/// </summary>
+public static class Host
+{
+    public static readonly List<string> Logs = new();
+    public static readonly string Game = Path.Combine(Path.GetTempPath(), "newfirearms-tests-" + Guid.NewGuid().ToString("N"));
+    public static readonly string Plugins = Path.Combine(Game, "BepInEx", "plugins");
+    public static readonly string Content = Path.Combine(Plugins, "NewFirearms");
+    public static readonly Body Player;
+
+    static Host()
+    {
+        _ = typeof(Plugin).Assembly;
+        _ = typeof(NewFirearmsManage.Plugin).Assembly;
+        CopyDirectory(Path.Combine(AppContext.BaseDirectory, "content"), Content);
+        foreach (string dll in new[] { "NewFirearms.dll", "NewFirearmsManage.dll" })
+            File.Copy(Path.Combine(AppContext.BaseDirectory, dll), Path.Combine(Plugins, dll));
+        foreach (var (path, text) in TestContent.Files) Write(path, text);
+        foreach (string png in TestContent.Pngs) File.Copy(Path.Combine(Content, "Resources/bulletEmpty.png"), Path.Combine(Content, png), true);
+        Debug.logged += (type, text) => { lock (Logs) Logs.Add(type + ": " + text); };
+        BepInEx.Logging.Logger.MessageLogged += (source, level, text) => { lock (Logs) Logs.Add(level + ": " + source + ": " + text); };
+        Directory.SetCurrentDirectory(Game);
+        Chainloader.Start(Game);
+        Player = GameBoot.Boot();
+        EngineLoop.RunFrames(10);
+    }
+
+    public static void Write(string path, string text)
+    {
+        path = Path.Combine(Content, path);
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllText(path, text);
+    }
+
+    private static void CopyDirectory(string from, string to)
+    {
+        foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+        {
+            string target = Path.Combine(to, Path.GetRelativePath(from, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(file, target, true);
+        }
+    }
+
+    /// <summary>
+    /// Log lines written while the action ran.
+    /// </summary>
+    public static List<string> Capture(Action action)
+    {
+        int start;
+        lock (Logs) start = Logs.Count;
+        action();
+        lock (Logs) return Logs.GetRange(start, Logs.Count - start);
+    }
+
+    public static T Spawn<T>(string id, Vector2? at = null) where T : Component
+    {
+        GameObject go = Utils.Create(id, at ?? (Vector2)Player.transform.position + Vector2.right);
+        EngineLoop.RunFrame();
+        return go.GetComponent<T>();
+    }
+
+    /// <summary>
+    /// Empties the player's hands and puts the item in the hand slot.
+    /// </summary>
+    public static void Hold(Item item)
+    {
+        Player.handSlot = 0;
+        foreach (int slot in new[] { 0, 1 }) Player.DropItem(slot)?.gameObject.SetActive(false);
+        Player.PickUpItem(item, 0);
+    }
+}
