@@ -39,7 +39,7 @@ public class ItemInfo
     public bool HasTag(string tag) => tagSet.Contains(tag);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public int GetValue(Item item) => item == null || !scaleWeightWithCondition ? value : Mathf.RoundToInt(value * Mathf.Max(0.1f, item.condition));
+    public int GetValue(Item item) => value;
 }
 
 public class Item : MonoBehaviour
