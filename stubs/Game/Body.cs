@@ -114,9 +114,12 @@ public class Body : MonoBehaviour
         if (conscious) UseItemInHand();
     }
 
+    // The arm animation turns the hand by the animator's gun angle, then the held gun is aimed.
     private void LateUpdate()
     {
-        if (alive) HandleVisuals();
+        if (!alive) return;
+        slots[handSlot].transform.localEulerAngles = new Vector3(0f, 0f, armsAnimator.GetFloat("gunangle") * (isRight ? 1f : -1f));
+        HandleVisuals();
     }
 
     public void Die()
