@@ -21,6 +21,7 @@ public static class Host
     public static readonly string Plugins = Path.Combine(Game, "BepInEx", "plugins");
     public static readonly string Content = Path.Combine(Plugins, "NewFirearms");
     public static readonly Body Player;
+    private static readonly HashSet<GameObject> booted;
 
     static Host()
     {
@@ -37,6 +38,29 @@ public static class Host
         Chainloader.Start(Game);
         Player = GameBoot.Boot();
         EngineLoop.RunFrames(10);
+        booted = new HashSet<GameObject>(UnityEngine.Object.FindObjectsOfType<GameObject>());
+    }
+
+    /// <summary>
+    /// Takes the world back to just after boot: what tests spawned is gone, the player stands
+    /// unhurt at the origin with empty hands, facing and looking right.
+    /// </summary>
+    public static void Reset()
+    {
+        Input.ReleaseAll();
+        GunMinigame.MinigameManager.instance?.Hide();
+        foreach (Item item in Player.GetAllItemsThorough()) UnityEngine.Object.Destroy(item.gameObject);
+        Player.wearables.Clear();
+        foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<GameObject>())
+            if (go.transform.parent == null && !booted.Contains(go)) UnityEngine.Object.Destroy(go);
+        Player.rb.position = Vector2.zero;
+        Player.rb.velocity = Vector2.zero;
+        Player.isRight = Player.alive = Player.conscious = true;
+        Player.handSlot = 0;
+        Player.targetLookPos = new Vector3(100f, 1.7f, 0f);
+        Player.armsAnimator.SetFloat("gunangle", 0f);
+        Sound.played.Clear();
+        EngineLoop.RunFrame();
     }
 
     public static void Write(string path, string text)

@@ -414,6 +414,7 @@ namespace NewFirearms
             if (prop.feedType == FeedKind.Battery) return;
             if (IsJammed && ++jamHalfPeriod >= 2)
             {
+                racked = false;
                 ClearJam();
                 return;
             }
