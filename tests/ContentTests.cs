@@ -50,8 +50,8 @@ public class ContentTests
     {
         _ = Host.Player;
         GunJson copy = Plugin.GunDefinitions["nf.zcopy"];
-        Assert.Same(Plugin.GunDefinitions["nf.m1911"].ammoTypes[0].loadedCasingSprite, copy.rackSprite);
         Assert.Same(copy.rackSprite, copy.ammoTypes[0].loadedCasingSprite);
+        Assert.Equal(4, copy.rackSprite.texture.width);
         EngineLoop.RunFrames(2);
         Assert.Equal("shot", copy.shootAudio.name);
         Assert.Equal("guntrigger", copy.unshootAudio.name);

@@ -51,8 +51,8 @@ public static class Host
         GunMinigame.MinigameManager.instance?.Hide();
         foreach (Item item in Player.GetAllItemsThorough()) UnityEngine.Object.Destroy(item.gameObject);
         Player.wearables.Clear();
-        foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<GameObject>())
-            if (go.transform.parent == null && !booted.Contains(go)) UnityEngine.Object.Destroy(go);
+        foreach (GameObject go in Resources.FindObjectsOfTypeAll<GameObject>())
+            if (go.scene.IsValid() && go.transform.parent == null && !booted.Contains(go)) UnityEngine.Object.Destroy(go);
         Player.rb.position = Vector2.zero;
         Player.rb.velocity = Vector2.zero;
         Player.isRight = Player.alive = Player.conscious = true;
@@ -99,12 +99,13 @@ public static class Host
     }
 
     /// <summary>
-    /// Empties the player's hands and puts the item in the hand slot.
+    /// Drops what the player holds and puts the item in the hand slot.
     /// </summary>
     public static void Hold(Item item)
     {
         Player.handSlot = 0;
-        foreach (int slot in new[] { 0, 1 }) Player.DropItem(slot)?.gameObject.SetActive(false);
+        Player.DropItem(0);
+        Player.DropItem(1);
         Player.PickUpItem(item, 0);
     }
 }

@@ -3,14 +3,16 @@ namespace NewFirearms.Tests;
 /// <summary>
 /// Content the tests add to the shipped content before the plug-in loads it: a gun with many
 /// faults, malformed JSON, a tube gun that copies a sprite, configures a sound and still uses a
-/// legacy prefix, and a battery gun with its battery, cell and explosive tethered shot.
+/// legacy prefix, a battery gun with its battery, cell and explosive tethered shot, and a rifle
+/// magazine that takes two kinds of rounds.
 /// </summary>
 public static class TestContent
 {
     public static readonly string[] Pngs =
     {
         "Guns/nf.zcopy/normal.png", "Guns/nf.zcopy/racked.png", "Guns/nf.zvolt/normal.png", "Guns/nf.zvolt/racked.png",
-        "Guns/nf.zvolt/ui.png", "Mags/nf.zpack/item.png", "Rounds/nf.zcell/item.png"
+        "Guns/nf.zvolt/ui.png", "Mags/nf.zpack/item.png", "Rounds/nf.zcell/item.png",
+        "Mags/riflemagazine/item.png"
     };
 
     public static readonly (string, string)[] Files =
@@ -32,6 +34,7 @@ public static class TestContent
               "ammoTypes": [ { "round": "nf.zcell", "animalDamage": 40, "explosionParams": { "minimumTravelDistance": 3, "projectileVelocity": 40, "range": 1 } } ] }
             """),
         ("Mags/nf.zpack/mag.json", """{ "type": "Battery", "capacity": 2, "ammoTypes": ["nf.zcell"], "magazineType": ["zvolt"] }"""),
+        ("Mags/riflemagazine/mag.json", """{ "type": "Regular", "capacity": 5, "ammoTypes": ["556round", "9mmround"], "magazineType": ["zrifle"] }"""),
         ("Rounds/nf.zcell/round.json", """{ "fullName": "Cell" }""")
     };
 }

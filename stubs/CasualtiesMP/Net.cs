@@ -1,6 +1,7 @@
 // Stand-in for the multiplayer mod: one process plays the host and its clients. What the host
 // sends reaches the registered client handlers, what a client sends reaches the server handlers
-// with its ScavPlayer, and the role flips for the time a handler runs.
+// with its ScavPlayer, once the sending side's code has returned; the role flips for the time a
+// handler runs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -102,14 +103,16 @@ namespace Together
             foreach (knetid id in recipients.ToList())
             {
                 ScavPlayer player = ScavPlayer.players.FirstOrDefault(candidate => candidate.clientId == id);
-                if (player != null) Multiplayer.DeliverToClient(player, data);
+                if (player != null) Multiplayer.Send(() => Multiplayer.DeliverToClient(player, data));
             }
         }
 
         public static void Client_SendToServer(ref DeliveryMethod method, ref NetDataWriter writer)
         {
             if (!IsClient || localClient == null) return;
-            Multiplayer.DeliverToServer(localClient, writer.CopyData());
+            ScavPlayer sender = localClient;
+            byte[] data = writer.CopyData();
+            Multiplayer.Send(() => Multiplayer.DeliverToServer(sender, data));
         }
     }
 
@@ -118,6 +121,8 @@ namespace Together
         private static readonly Dictionary<string, Action<NetDataReader>> clientHandlers = new Dictionary<string, Action<NetDataReader>>();
         private static readonly Dictionary<string, Action<ScavPlayer, NetDataReader>> serverHandlers = new Dictionary<string, Action<ScavPlayer, NetDataReader>>();
         private static bool patched;
+        private static readonly Queue<Action> inFlight = new Queue<Action>();
+        private static int running;
 
         public static NetDataWriter CreateNamedWriter(string name)
         {
@@ -157,6 +162,7 @@ namespace Together
             ScavPlayer.BodyToPlayerDict.Clear();
             NetObjectRegistry.Clear();
             ServerMain.host = null;
+            inFlight.Clear();
         }
 
         // Runs an action on the given client's side of the session.
@@ -169,13 +175,27 @@ namespace Together
             Net.IsServer = server;
             Net.IsClient = !server;
             Net.localClient = client;
+            running++;
             try { action(); }
             finally
             {
                 Net.IsServer = wasServer;
                 Net.IsClient = wasClient;
                 Net.localClient = wasLocal;
+                running--;
             }
+            Flush();
+        }
+
+        internal static void Send(Action delivery)
+        {
+            inFlight.Enqueue(delivery);
+            Flush();
+        }
+
+        private static void Flush()
+        {
+            while (running == 0 && inFlight.Count > 0) inFlight.Dequeue()();
         }
 
         internal static void DeliverToClient(ScavPlayer player, byte[] data)
@@ -187,6 +207,8 @@ namespace Together
                 string name = reader.GetString();
                 if (player.modded && clientHandlers.TryGetValue(name, out Action<NetDataReader> handler)) WithRole(false, player, () => handler(reader));
             }
+            else if (id == NetmsgId.Client_PlayerBodyShoot_Relay && !player.modded)
+                WithRole(false, player, () => GunScript_Fire_MultiplayerPatch.PlayRelayedShot(reader));
             else if (id == NetmsgId.Client_PlayerBodyShoot_Relay)
                 WithRole(false, player, () => GunScript_Fire_MultiplayerPatch.Client_PlayerBodyShoot_Relay(ServerMain.host?.clientId ?? default, reader));
             else if (id == NetmsgId.NewGO)

@@ -120,7 +120,10 @@ namespace Together
         }
 
         // Another player's shot: the client plays it.
-        public static void Client_PlayerBodyShoot_Relay(knetid sender, NetDataReader reader)
+        public static void Client_PlayerBodyShoot_Relay(knetid sender, NetDataReader reader) => PlayRelayedShot(reader);
+
+        // A client without the mod has no patch on the handler above and runs only this.
+        internal static void PlayRelayedShot(NetDataReader reader)
         {
             reader.GetUShort();
             ushort itemId = reader.GetUShort();

@@ -174,7 +174,7 @@ public class Body : MonoBehaviour
     public void WearWearable(Item item)
     {
         ItemInfo stats = item != null ? item.Stats : null;
-        if (stats == null || !stats.wearable || wearables.ContainsKey(stats.wearSlot)) return;
+        if (stats == null || !stats.wearable || GetWearableBySlotID(stats.wearSlot) != null) return;
         item.Release();
         item.Stow(transform, true);
         wearables[stats.wearSlot] = item;

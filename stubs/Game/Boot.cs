@@ -49,10 +49,11 @@ public static class VanillaItems
 
     private static Action<GameObject> Holder(float maxWeight) => go => go.AddComponent<Container>().maxWeight = maxWeight;
 
+    // A creature holds on to the block it is placed on: it neither falls nor is pushed away.
     private static Action<GameObject> Creature(float seeDistance) => go =>
     {
         go.layer = LayerMask.NameToLayer("Descriptor");
-        go.GetComponent<Rigidbody2D>().gravityScale = 0f;
+        go.GetComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Static;
         go.AddComponent<BuildingEntity>();
         go.AddComponent<SpiderHandler>().seeDistance = seeDistance;
     };

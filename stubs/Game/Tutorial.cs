@@ -122,6 +122,7 @@ public class TutorialHandler : MonoBehaviour
     {
         speakerTalker.Tick(Time.deltaTime);
         handPosCurrent = Vector2.MoveTowards(handPosCurrent, handPos, handSpeed * Time.deltaTime);
+        if (grabInfo.Item1 != null) grabInfo.Item1.position = handPosCurrent + grabInfo.Item2;
         if (!string.IsNullOrEmpty(objectToCreate))
         {
             lastSpawnedObject = Utils.Create(objectToCreate, handPosCurrent);
