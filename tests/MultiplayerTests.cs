@@ -296,6 +296,8 @@ public class MultiplayerTests
             RshGun gun = Give<RshGun>(native, "nf.m1911");
             RshMag mag = Host.Spawn<RshMag>("smallmagazine");
             mag.Fill(0, 3);
+            EngineLoop.RunFrame();
+            Assert.Equal((3, false), (mag.GetComponent<AmmoScript>().rounds, mag.GetComponent<AmmoScript>().enabled));
             gun.DragOnto(mag.it);
             GunScript proxy = gun.GetComponent<GunScript>();
             void Send(NetmsgId id, Action<NetDataWriter> fields) => SendAs(native, Native(id), fields);

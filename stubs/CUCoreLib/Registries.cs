@@ -40,14 +40,18 @@ namespace CUCoreLib.Registries
     public static class ItemRegistry
     {
         private static readonly Dictionary<string, CustomItemInfo> items = new Dictionary<string, CustomItemInfo>();
+        private static readonly Dictionary<string, Action<GameObject>> vanillaSetups = new Dictionary<string, Action<GameObject>>();
         // Loot pool entries per item id.
         public static readonly Dictionary<string, int> LootPool = new Dictionary<string, int>();
 
-        // Puts the item into the game's item table; every spawned copy gets the sprite and setup.
+        // Puts the item into the game's item table; every spawned copy gets the sprite and setup. An
+        // item that redefines a vanilla id keeps the vanilla components and gets the setup on top.
         public static CustomItemInfo RegisterItem(string id, ItemInfo info, Sprite sprite, float spawnFrequency, Action<GameObject> setup, GunProperties gun = null)
         {
+            if (!items.ContainsKey(id) && !vanillaSetups.ContainsKey(id) && Item.GlobalItems.TryGetValue(id, out ItemInfo vanilla)) vanillaSetups[id] = vanilla.prefabSetup;
+            Action<GameObject> vanillaSetup = vanillaSetups.TryGetValue(id, out Action<GameObject> kept) ? kept : null;
             info.sprite = sprite;
-            info.prefabSetup = setup;
+            info.prefabSetup = go => { vanillaSetup?.Invoke(go); setup?.Invoke(go); };
             Item.GlobalItems[id] = info;
             CustomItemInfo custom = new CustomItemInfo { id = id, info = info, sprite = sprite, lootWeight = (int)spawnFrequency, Gun = gun, usable = info.usable, useAction = info.useAction };
             items[id] = custom;
