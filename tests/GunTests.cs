@@ -54,7 +54,7 @@ public class GunTests
         Body target = Dummy(new Vector2(5f, 0f));
         int casings = Object.FindObjectsOfType<CasingAppearance>().Length;
         Pull();
-        Assert.True(target.limbs.Any(limb => limb.skinHealth < 100f));
+        Assert.Contains(target.limbs, limb => limb.skinHealth < 100f);
         Assert.Equal(0, gun.rounds[0]);
         Assert.Equal(5, gun.rounds.Count(round => round >= 0) - 1);
         CasingAppearance casing = Object.FindObjectsOfType<CasingAppearance>().Last();
@@ -62,6 +62,20 @@ public class GunTests
         Assert.Same(gun.prop.ammoTypes[0].loadedCasingSprite, casing.GetComponent<SpriteRenderer>().sprite);
         Assert.True(Player.rb.velocity.x < 0f);
         Assert.Contains("gunrifleshot", Sound.played);
+
+        GameObject loaded = SaveSystem.LoadItem(SaveSystem.SaveItem(casing.GetComponent<Item>()));
+        EngineLoop.RunFrame();
+        Assert.Same(casing.GetComponent<SpriteRenderer>().sprite, loaded.GetComponent<SpriteRenderer>().sprite);
+
+        RunSetting damage = RunSettings.current.Single(setting => setting.name == "newfirearms.gundmgmult");
+        Assert.Equal(Plugin.sett.maxSliderValue, damage.maxValue);
+        damage.value = 0f;
+        Body unhurt = Dummy(new Vector2(3f, 0f));
+        EngineLoop.RunFrames(10);
+        Pull();
+        damage.value = 1f;
+        Assert.Equal(5, gun.rounds.Count(round => round >= 0));
+        Assert.All(unhurt.limbs, limb => Assert.Equal(100f, limb.skinHealth));
     }
 
     [Fact]

@@ -14,14 +14,10 @@ public class Component : Object
     public GameObject gameObject => go;
     public Transform transform => go.transform;
     public override string name { get => go.name; set => go.name = value; }
-    public string tag { get => go.tag; set => go.tag = value; }
-    public bool CompareTag(string tag) => go.CompareTag(tag);
 
-    public Component GetComponent(Type type) => go.GetComponent(type);
     public T GetComponent<T>() => go.GetComponent<T>();
     public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
     public T[] GetComponents<T>() => go.GetComponents<T>();
-    public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
 
@@ -52,7 +48,6 @@ public class Behaviour : Component
             EnabledChanged();
         }
     }
-    public bool isActiveAndEnabled => isEnabled && go.activeInHierarchy;
     internal virtual void EnabledChanged() { }
 }
 
@@ -132,15 +127,12 @@ public class MonoBehaviour : Behaviour
 
     public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
     public void StopCoroutine(Coroutine routine) => routine?.Stop();
-    public void StopCoroutine(IEnumerator routine) { foreach (Coroutine c in EngineLoop.coroutines) if (ReferenceEquals(c.owner, this) && c.root == routine) c.Stop(); }
     public void StopAllCoroutines() { foreach (Coroutine c in EngineLoop.coroutines) if (ReferenceEquals(c.owner, this)) c.Stop(); }
 
-    public void Invoke(string methodName, float time) => InvokeRepeating(methodName, time, 0f);
     public void InvokeRepeating(string methodName, float time, float repeatRate) =>
         EngineLoop.invokes.Add(new EngineLoop.Invocation { owner = this, method = methodName, due = Time.timeD + time, rate = repeatRate });
     public void CancelInvoke() => CancelInvoke(null);
     public void CancelInvoke(string methodName) { foreach (var i in Invocations(methodName)) i.canceled = true; }
-    public bool IsInvoking(string methodName) => Invocations(methodName).Any();
     private IEnumerable<EngineLoop.Invocation> Invocations(string methodName) =>
         EngineLoop.invokes.Where(i => ReferenceEquals(i.owner, this) && !i.canceled && (methodName == null || i.method == methodName));
 }

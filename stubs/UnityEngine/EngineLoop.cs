@@ -15,10 +15,7 @@ public static class Time
     public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
     public static float time => (float)timeD;
     public static float unscaledTime => (float)unscaledD;
-    // The stand-in has no clock of its own: real time is the frames' unscaled time.
-    public static float realtimeSinceStartup => (float)unscaledD;
     public static float timeScale { get; set; } = 1f;
-    public static float fixedDeltaTime { get; set; } = 0.02f;
     public static int frameCount { get; internal set; }
 }
 
@@ -156,7 +153,6 @@ public class YieldInstruction { }
 public sealed class Coroutine : YieldInstruction
 {
     internal readonly MonoBehaviour owner;
-    internal readonly IEnumerator root;
     private readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
     private object wait;
     private int frame;
@@ -166,7 +162,6 @@ public sealed class Coroutine : YieldInstruction
     internal Coroutine(MonoBehaviour owner, IEnumerator routine)
     {
         this.owner = owner;
-        root = routine;
         stack.Push(routine);
     }
 
@@ -213,9 +208,6 @@ public class WaitForSeconds : YieldInstruction
     public WaitForSeconds(float seconds) => this.seconds = seconds;
 }
 
-public sealed class WaitForEndOfFrame : YieldInstruction { }
-public sealed class WaitForFixedUpdate : YieldInstruction { }
-
 public abstract class CustomYieldInstruction : IEnumerator
 {
     public abstract bool keepWaiting { get; }
@@ -231,37 +223,11 @@ public sealed class WaitUntil : CustomYieldInstruction
     public override bool keepWaiting => !predicate();
 }
 
-public sealed class WaitWhile : CustomYieldInstruction
-{
-    private readonly Func<bool> predicate;
-    public WaitWhile(Func<bool> predicate) => this.predicate = predicate;
-    public override bool keepWaiting => predicate();
-}
-
-public class WaitForSecondsRealtime : CustomYieldInstruction
-{
-    private double end = -1;
-    public float waitTime { get; set; }
-    public WaitForSecondsRealtime(float time) => waitTime = time;
-
-    public override bool keepWaiting
-    {
-        get
-        {
-            if (end < 0) end = Time.unscaledD + waitTime;
-            if (Time.unscaledD < end) return true;
-            end = -1;
-            return false;
-        }
-    }
-}
-
 public class AsyncOperation : YieldInstruction
 {
     private Action<AsyncOperation> handlers;
 
     public bool isDone { get; private set; }
-    public float progress => isDone ? 1f : 0f;
 
     // A handler added after completion runs at once.
     public event Action<AsyncOperation> completed

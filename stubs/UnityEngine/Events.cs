@@ -10,7 +10,5 @@ public class UnityEvent
     private readonly List<UnityAction> listeners = new List<UnityAction>();
 
     public void AddListener(UnityAction call) => listeners.Add(call);
-    public void RemoveListener(UnityAction call) => listeners.Remove(call);
-    public void RemoveAllListeners() => listeners.Clear();
     public void Invoke() { foreach (UnityAction call in listeners.ToArray()) call(); }
 }

@@ -13,7 +13,6 @@ public sealed class GameObject : Object
     internal Scene ownScene;
     private bool active = true;
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) : this(name, Type.EmptyTypes) { }
     public GameObject(string name, params Type[] components)
     {
@@ -24,7 +23,6 @@ public sealed class GameObject : Object
     }
 
     public Transform transform { get; internal set; }
-    public GameObject gameObject => this;
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
     public bool CompareTag(string tag) => this.tag == tag;
@@ -108,7 +106,6 @@ public sealed class GameObject : Object
         includeInactive || activeInHierarchy
             ? components.ToArray().OfType<T>().Concat(transform.children.ToArray().SelectMany(c => c.gameObject.InChildren<T>(includeInactive)))
             : Enumerable.Empty<T>();
-    public T GetComponentInChildren<T>(bool includeInactive = false) => InChildren<T>(includeInactive).FirstOrDefault();
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => InChildren<T>(includeInactive).ToArray();
 
     public T GetComponentInParent<T>(bool includeInactive = false)

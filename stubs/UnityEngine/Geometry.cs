@@ -38,7 +38,6 @@ public struct Quaternion
             float ey = gimbal ? Mathf.Atan2(-m20, m00) : Mathf.Atan2(m02, m22), ez = gimbal ? 0f : Mathf.Atan2(m10, m11);
             return new Vector3(Wrap(ex), Wrap(ey), Wrap(ez));
         }
-        set => this = Euler(value);
     }
 
     private static float Wrap(float radians)
@@ -60,9 +59,6 @@ public struct Quaternion
         return v + q.w * t + Vector3.Cross(u, t);
     }
 
-    public static bool operator ==(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-
     public override bool Equals(object other) => other is Quaternion q && x == q.x && y == q.y && z == q.z && w == q.w;
     public override int GetHashCode() => HashCode.Combine(x, y, z, w);
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
@@ -76,13 +72,8 @@ public struct Color
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
     public static Color red => new Color(1f, 0f, 0f);
-    public static Color green => new Color(0f, 1f, 0f);
-    public static Color blue => new Color(0f, 0f, 1f);
     public static Color white => new Color(1f, 1f, 1f);
-    public static Color black => new Color(0f, 0f, 0f);
-    public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f);
     public static Color gray => new Color(0.5f, 0.5f, 0.5f);
-    public static Color grey => gray;
     public static Color clear => new Color(0f, 0f, 0f, 0f);
 
     public static Color Lerp(Color a, Color b, float t)
@@ -90,13 +81,6 @@ public struct Color
         t = Mathf.Clamp01(t);
         return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
     }
-
-    public static bool operator ==(Color x, Color y)
-    {
-        float dr = x.r - y.r, dg = x.g - y.g, db = x.b - y.b, da = x.a - y.a;
-        return dr * dr + dg * dg + db * db + da * da < 1e-10f;
-    }
-    public static bool operator !=(Color x, Color y) => !(x == y);
 
     public override bool Equals(object other) => other is Color c && r == c.r && g == c.g && b == c.b && a == c.a;
     public override int GetHashCode() => HashCode.Combine(r, g, b, a);
@@ -122,12 +106,6 @@ public struct Rect
 
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
 
-    public Vector2 position => new Vector2(x, y);
-    public Vector2 size => new Vector2(width, height);
-    public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
-
-    public bool Contains(Vector2 point) => point.x >= x && point.x < x + width && point.y >= y && point.y < y + height;
-
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
 }
 
@@ -137,15 +115,8 @@ public struct Bounds
 
     public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
 
-    public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
     public Vector3 min => center - extents;
     public Vector3 max => center + extents;
-
-    public bool Contains(Vector3 p)
-    {
-        Vector3 lo = min, hi = max;
-        return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
-    }
 
     public override string ToString() => $"Center: {center}, Extents: {extents}";
 }

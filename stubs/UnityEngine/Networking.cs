@@ -1,18 +1,14 @@
 // Stand-in for the Unity engine: UnityWebRequest and its download handlers (file:// only; no network).
 using System;
 using System.IO;
-using System.Text;
 
 namespace UnityEngine.Networking;
 
-public sealed class UnityWebRequestAsyncOperation : AsyncOperation
-{
-    public UnityWebRequest webRequest { get; internal set; }
-}
+public sealed class UnityWebRequestAsyncOperation : AsyncOperation { }
 
 public class UnityWebRequest : IDisposable
 {
-    public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+    public enum Result { InProgress, Success, ConnectionError }
 
     private UnityWebRequestAsyncOperation operation;
 
@@ -21,16 +17,13 @@ public class UnityWebRequest : IDisposable
     public string url { get; set; }
     public Result result { get; private set; } = Result.InProgress;
     public string error { get; private set; }
-    public bool isDone => result != Result.InProgress;
     public DownloadHandler downloadHandler { get; set; }
-
-    public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri) { downloadHandler = new DownloadHandlerBuffer() };
 
     // Completes on a later frame: reads a file:// URI, fails on anything else.
     public UnityWebRequestAsyncOperation SendWebRequest()
     {
         if (operation != null) throw new InvalidOperationException("UnityWebRequest has already been sent; requests cannot be reused.");
-        operation = new UnityWebRequestAsyncOperation { webRequest = this };
+        operation = new UnityWebRequestAsyncOperation();
         EngineLoop.pendingOperations.Add((Time.frameCount, Finish));
         return operation;
     }
@@ -51,7 +44,6 @@ public class UnityWebRequest : IDisposable
             }
             catch (Exception e) { error = "Cannot read " + uri.LocalPath + ": " + e.Message; }
         }
-        if (downloadHandler != null) downloadHandler.isDone = true;
         operation.Complete();
     }
 
@@ -60,15 +52,9 @@ public class UnityWebRequest : IDisposable
 
 public class DownloadHandler : IDisposable
 {
-    public byte[] data { get; private set; }
-    public string text => data == null ? null : Encoding.UTF8.GetString(data);
-    public bool isDone { get; internal set; }
-
-    internal virtual void Receive(byte[] bytes, string path) => data = bytes;
+    internal virtual void Receive(byte[] bytes, string path) { }
     public virtual void Dispose() { }
 }
-
-public sealed class DownloadHandlerBuffer : DownloadHandler { }
 
 public sealed class DownloadHandlerAudioClip : DownloadHandler
 {
@@ -76,10 +62,9 @@ public sealed class DownloadHandlerAudioClip : DownloadHandler
 
     public AudioClip audioClip { get; private set; }
 
-    // No decoding: a clip named after the file, its length taken from the byte count (16-bit mono, 44.1 kHz).
+    // No decoding: a clip named after the file.
     internal override void Receive(byte[] bytes, string path)
     {
-        base.Receive(bytes, path);
         audioClip = AudioClip.Create(Path.GetFileNameWithoutExtension(path), Math.Max(1, bytes.Length / 2), 1, 44100, false);
     }
 

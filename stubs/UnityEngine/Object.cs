@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Object (fake null, Destroy, Instantiate, Find) and ScriptableObject.
+// Stand-in for the Unity engine: Object (fake null, Destroy, Instantiate, Find).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,7 +26,6 @@ public class Object
     }
 
     public virtual string name { get => objectName; set => objectName = value; }
-    public int GetInstanceID() => instanceId;
     public override string ToString() => $"{name} ({GetType().FullName})";
 
     // Unity's "fake null": a destroyed object compares equal to null.
@@ -44,7 +43,6 @@ public class Object
         if (t > 0f) EngineLoop.delayedDestroys.Add((obj, Time.timeD + t));
         else EngineLoop.pendingDestroys.Add(obj);
     }
-    public static void DestroyImmediate(Object obj) { if (Alive(obj)) obj.DestroyNow(); }
     internal virtual void DestroyNow() => destroyed = true;
 
     public static void DontDestroyOnLoad(Object target)
@@ -57,12 +55,7 @@ public class Object
     public static T[] FindObjectsOfType<T>() where T : Object => all.ToArray().OfType<T>().Where(o => !o.destroyed && o.InScene).ToArray();
     public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
-    public static Object Instantiate(Object original) => Clone(original, null, null, null);
-    public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, null, null);
     public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, position, rotation);
-    public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null, null);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, position, rotation);
 
     // A GameObject is copied with its children and components (member-wise), then woken as a scene object.
     private static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation)
@@ -128,15 +121,4 @@ public class Object
     }
 
     internal virtual void ResetClone() { }
-}
-
-public class ScriptableObject : Object
-{
-    public static T CreateInstance<T>() where T : ScriptableObject
-    {
-        T so = (T)Activator.CreateInstance(typeof(T), true);
-        foreach (string message in new[] { "Awake", "OnEnable" })
-            if (Messages.Find(typeof(T), message) is { } m) Messages.Call(m, so);
-        return so;
-    }
 }

@@ -5,8 +5,7 @@ using System.Linq;
 
 namespace UnityEngine;
 
-public enum RigidbodyType2D { Dynamic, Kinematic, Static }
-public enum ForceMode2D { Force, Impulse }
+public enum RigidbodyType2D { Dynamic, Static = 2 }
 
 public sealed class Rigidbody2D : Component
 {
@@ -29,23 +28,9 @@ public sealed class Rigidbody2D : Component
     public float gravityScale { get; set; } = 1f;
     public float drag { get; set; }
     public float angularDrag { get; set; } = 0.05f;
-    public float mass { get; set; } = 1f;
     public bool simulated { get; set; } = true;
     public RigidbodyType2D bodyType { get; set; }
-    public bool isKinematic
-    {
-        get => bodyType == RigidbodyType2D.Kinematic;
-        set => bodyType = value ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic;
-    }
     public bool freezeRotation { get; set; }
-
-    public void AddForce(Vector2 force, ForceMode2D mode = ForceMode2D.Force) =>
-        velocity += force / mass * (mode == ForceMode2D.Impulse ? 1f : Time.fixedDeltaTime);
-    public void AddTorque(float torque, ForceMode2D mode = ForceMode2D.Force) =>
-        angularVelocity += torque / mass * (mode == ForceMode2D.Impulse ? 1f : Time.fixedDeltaTime);
-    public void MovePosition(Vector2 position) => this.position = position;
-    public void Sleep() { }
-    public void WakeUp() { }
 
     internal static void Simulate(float dt)
     {
@@ -90,11 +75,6 @@ public class Collider2D : Behaviour
         }
     }
 
-    public bool OverlapPoint(Vector2 point)
-    {
-        Bounds b = bounds;
-        return point.x >= b.min.x && point.x <= b.max.x && point.y >= b.min.y && point.y <= b.max.y;
-    }
     public Vector2 ClosestPoint(Vector2 position)
     {
         Bounds b = bounds;
@@ -108,29 +88,14 @@ public sealed class BoxCollider2D : Collider2D
     internal override Vector2 LocalSize => size;
 }
 
-public sealed class CircleCollider2D : Collider2D
-{
-    public float radius { get; set; } = 0.5f;
-    internal override Vector2 LocalSize => new Vector2(radius * 2f, radius * 2f);
-}
-
-public sealed class CapsuleCollider2D : Collider2D
-{
-    public Vector2 size { get; set; } = new Vector2(0.5f, 1f);
-    internal override Vector2 LocalSize => size;
-}
-
 public struct RaycastHit2D
 {
     public Collider2D collider { get; set; }
     public Vector2 point { get; set; }
     public Vector2 normal { get; set; }
     public float distance { get; set; }
-    public float fraction { get; set; }
     public Transform transform => collider is null ? null : collider.transform;
     public Rigidbody2D rigidbody => collider is null ? null : collider.attachedRigidbody;
-
-    public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;
 }
 
 public static class Physics2D
@@ -178,14 +143,10 @@ public static class Physics2D
             hits.Add(new RaycastHit2D
             {
                 collider = c, point = origin + dir * enter, normal = normal, distance = enter,
-                fraction = float.IsInfinity(distance) || distance == 0f ? 0f : enter / distance,
             });
         }
         return hits.OrderBy(h => h.distance).ToArray();
     }
-
-    public static Collider2D[] OverlapPointAll(Vector2 point, int layerMask = DefaultRaycastLayers) =>
-        Candidates(layerMask).Where(c => c.OverlapPoint(point)).ToArray();
 
     public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = DefaultRaycastLayers) =>
         Candidates(layerMask).Where(c => (c.ClosestPoint(point) - point).sqrMagnitude <= radius * radius).ToArray();

@@ -1,20 +1,18 @@
-// Stand-in for the Unity engine: textures, PNG decoding, sprites, materials, renderers, cameras and Canvas.
+// Stand-in for the Unity engine: textures, PNG decoding, sprites, materials, renderers and Canvas.
 using System;
 using System.Linq;
 using StbImageSharp;
 
 namespace UnityEngine;
 
-public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, BGRA32 = 14, RGBAFloat = 20, R8 = 63 }
-public enum FilterMode { Point, Bilinear, Trilinear }
-public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+public enum TextureFormat { RGBA32 = 4 }
+public enum FilterMode { Point, Bilinear }
 
 public class Texture : Object
 {
     public virtual int width => 0;
     public virtual int height => 0;
     public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-    public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
 }
 
 public sealed class Texture2D : Texture
@@ -25,14 +23,11 @@ public sealed class Texture2D : Texture
     public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear = false)
     {
-        format = textureFormat;
         Reinitialize(width, height);
     }
 
     public override int width => w;
     public override int height => h;
-    public TextureFormat format { get; private set; }
-    public bool isReadable => true;
 
     internal override void ResetClone() => pixels = (Color32[])pixels.Clone();
 
@@ -48,7 +43,6 @@ public sealed class Texture2D : Texture
         w = width;
         h = height;
         pixels = data;
-        format = TextureFormat.RGBA32;
     }
 
     private bool Inside(int x, int y) => x >= 0 && y >= 0 && x < w && y < h;
@@ -56,7 +50,6 @@ public sealed class Texture2D : Texture
     public void SetPixel(int x, int y, Color color) { if (Inside(x, y)) pixels[y * w + x] = color; }
     public Color[] GetPixels() => pixels.Select(p => (Color)p).ToArray();
     public void SetPixels(Color[] colors) => SetPixels32(colors.Select(c => (Color32)c).ToArray());
-    public Color32[] GetPixels32() => (Color32[])pixels.Clone();
     public void SetPixels32(Color32[] colors)
     {
         if (colors.Length < pixels.Length) throw new ArgumentException("Array size must be at least width*height.");
@@ -93,20 +86,12 @@ public sealed class Sprite : Object
     private Sprite() { }
 
     public Texture2D texture { get; private set; }
-    public Rect rect { get; private set; }
-    public Vector2 pivot { get; private set; }
-    public float pixelsPerUnit { get; private set; }
-    public Bounds bounds => new Bounds((rect.size * 0.5f - pivot) / pixelsPerUnit, rect.size / pixelsPerUnit);
 
-    // The pivot is given normalised and kept in pixels, as Unity does.
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-        new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit };
+        new Sprite { texture = texture };
 }
 
-public sealed class Shader : Object
-{
-    public static Shader Find(string name) => new Shader { name = name };
-}
+public sealed class Shader : Object { }
 
 public class Material : Object
 {
@@ -122,8 +107,6 @@ public class Renderer : Component
     private Material shared, instance;
 
     public bool enabled { get; set; } = true;
-    public int sortingOrder { get; set; }
-    public string sortingLayerName { get; set; } = "Default";
 
     // The first read makes a material of this renderer's own.
     public Material material
@@ -140,38 +123,12 @@ public class Renderer : Component
         }
         set => shared = instance = value;
     }
-    public Material sharedMaterial { get => shared; set { shared = value; instance = null; } }
-    public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 }
 
 public sealed class SpriteRenderer : Renderer
 {
-    private Sprite current;
-
-    public Sprite sprite
-    {
-        get => current;
-        set
-        {
-            current = value;
-            if (value is not null) size = value.bounds.size;
-        }
-    }
+    public Sprite sprite { get; set; }
     public Color color { get; set; } = Color.white;
-    public bool flipX { get; set; }
-    public bool flipY { get; set; }
-    public Vector2 size { get; set; }
-
-    public override Bounds bounds
-    {
-        get
-        {
-            if (current is null) return base.bounds;
-            Bounds b = current.bounds;
-            Vector3 s = transform.lossyScale;
-            return new Bounds(transform.TransformPoint(b.center), Vector3.Scale(b.size, new Vector3(Math.Abs(s.x), Math.Abs(s.y), Math.Abs(s.z))));
-        }
-    }
 }
 
 public sealed class LineRenderer : Renderer
@@ -179,12 +136,10 @@ public sealed class LineRenderer : Renderer
     private Vector3[] positions = new Vector3[0];
 
     public bool useWorldSpace { get; set; } = true;
-    public bool loop { get; set; }
     public Color startColor { get; set; } = Color.white;
     public Color endColor { get; set; } = Color.white;
     public float startWidth { get; set; } = 1f;
     public float endWidth { get; set; } = 1f;
-    public float widthMultiplier { get; set; } = 1f;
     public int positionCount
     {
         get => positions.Length;
@@ -199,37 +154,12 @@ public sealed class LineRenderer : Renderer
         else positions[index] = position;
     }
     public Vector3 GetPosition(int index) => index >= 0 && index < positions.Length ? positions[index] : Vector3.zero;
-    public void SetPositions(Vector3[] newPositions) => Array.Copy(newPositions, positions, Math.Min(newPositions.Length, positions.Length));
 }
 
-public sealed class Camera : Behaviour
-{
-    public static Camera main =>
-        (Camera)Object.all.FirstOrDefault(o => o is Camera c && !c.destroyed && c.isActiveAndEnabled && !c.go.IsAsset && c.CompareTag("MainCamera"));
-
-    public bool orthographic { get; set; } = true;
-    public float orthographicSize { get; set; } = 5f;
-
-    // Orthographic mapping: the screen centre is the camera position, the screen height spans 2 * orthographicSize.
-    private float UnitsPerPixel => 2f * orthographicSize / Screen.height;
-    public Vector3 ScreenToWorldPoint(Vector3 position)
-    {
-        Vector3 c = transform.position;
-        return new Vector3(c.x + (position.x - Screen.width / 2f) * UnitsPerPixel, c.y + (position.y - Screen.height / 2f) * UnitsPerPixel, c.z + position.z);
-    }
-    public Vector3 WorldToScreenPoint(Vector3 position)
-    {
-        Vector3 c = transform.position;
-        return new Vector3((position.x - c.x) / UnitsPerPixel + Screen.width / 2f, (position.y - c.y) / UnitsPerPixel + Screen.height / 2f, position.z - c.z);
-    }
-}
-
-public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+public enum RenderMode { ScreenSpaceOverlay }
 
 public sealed class Canvas : Behaviour
 {
     public RenderMode renderMode { get; set; }
     public int sortingOrder { get; set; }
-    public bool overrideSorting { get; set; }
 }

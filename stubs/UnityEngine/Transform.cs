@@ -1,13 +1,10 @@
 // Stand-in for the Unity engine: Transform and RectTransform (world values derived from the parent chain).
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine;
 
-public enum Space { World, Self }
-
-public class Transform : Component, IEnumerable
+public class Transform : Component
 {
     internal Transform parentRaw;
     internal List<Transform> children = new List<Transform>();
@@ -41,24 +38,13 @@ public class Transform : Component, IEnumerable
     public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     public Vector3 lossyScale => parentRaw is null ? localScl : Vector3.Scale(parentRaw.lossyScale, localScl);
 
-    // Setting right or up turns the object about z (2D).
-    public Vector3 right
-    {
-        get => rotation * Vector3.right;
-        set => rotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(value.y, value.x) * Mathf.Rad2Deg);
-    }
-    public Vector3 up
-    {
-        get => rotation * Vector3.up;
-        set => rotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(-value.x, value.y) * Mathf.Rad2Deg);
-    }
-    public Vector3 forward => rotation * Vector3.forward;
+    public Vector3 right => rotation * Vector3.right;
+    public Vector3 up => rotation * Vector3.up;
 
-    public Transform parent { get => parentRaw; set => SetParent(value, true); }
+    public Transform parent => parentRaw;
     public Transform root { get { Transform t = this; while (t.parentRaw is not null) t = t.parentRaw; return t; } }
     public int childCount => children.Count;
     public Transform GetChild(int index) => children[index];
-    public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
     public void SetParent(Transform parent) => SetParent(parent, true);
     public void SetParent(Transform parent, bool worldPositionStays)
@@ -89,20 +75,12 @@ public class Transform : Component, IEnumerable
         parent?.children.Add(this);
     }
 
-    public void DetachChildren() { foreach (Transform child in children.ToArray()) child.SetParent(null, true); }
-
     public Transform Find(string n)
     {
         Transform current = this;
         foreach (string part in n.Split('/'))
             if ((current = current.children.FirstOrDefault(c => c.gameObject.name == part)) is null) return null;
         return current;
-    }
-
-    public bool IsChildOf(Transform parent)
-    {
-        for (Transform t = this; t is not null; t = t.parentRaw) if (ReferenceEquals(t, parent)) return true;
-        return false;
     }
 
     private static Vector3 Divide(Vector3 a, Vector3 b) =>
@@ -118,17 +96,6 @@ public class Transform : Component, IEnumerable
         Vector3 p = parentRaw is null ? point : parentRaw.InverseTransformPoint(point);
         return Divide(Quaternion.Inverse(localRot) * (p - localPos), localScl);
     }
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-    public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-    public void Translate(Vector3 translation, Space relativeTo = Space.Self) =>
-        position += relativeTo == Space.World ? translation : TransformDirection(translation);
-    public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-    {
-        if (relativeTo == Space.Self) localRot = localRot * Quaternion.Euler(eulers);
-        else rotation = Quaternion.Euler(eulers) * rotation;
-    }
-    public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle));
 }
 
 public sealed class RectTransform : Transform
@@ -140,15 +107,4 @@ public sealed class RectTransform : Transform
     public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
     public Vector2 anchoredPosition { get; set; }
     public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
-
-    // The size is the anchors' share of the parent rect plus sizeDelta; the rect is relative to the pivot.
-    public Rect rect
-    {
-        get
-        {
-            Vector2 size = sizeDelta;
-            if (parentRaw is RectTransform p) size += Vector2.Scale(p.rect.size, anchorMax - anchorMin);
-            return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
-        }
-    }
 }

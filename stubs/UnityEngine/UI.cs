@@ -6,7 +6,7 @@ namespace UnityEngine.UI;
 
 public class CanvasScaler : UIBehaviour
 {
-    public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+    public enum ScaleMode { ScaleWithScreenSize = 1 }
 
     public ScaleMode uiScaleMode { get; set; }
     public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
@@ -21,17 +21,13 @@ public abstract class Graphic : UIBehaviour
     public RectTransform rectTransform => transform as RectTransform;
 }
 
-public class Image : Graphic
-{
-    public Sprite sprite { get; set; }
-}
+public class Image : Graphic { }
 
 public class Text : Graphic
 {
     public string text { get; set; } = "";
     public Font font { get; set; }
     public int fontSize { get; set; } = 14;
-    public TextAnchor alignment { get; set; }
 }
 
 public class Button : UIBehaviour
