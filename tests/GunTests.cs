@@ -53,8 +53,12 @@ public class GunTests
         RshGun gun = Ready("nf.m1911", FireModes.SemiAuto);
         Body target = Dummy(new Vector2(5f, 0f));
         int casings = Object.FindObjectsOfType<CasingAppearance>().Length;
+        float hearing = Player.hearingDamage;
         Pull();
         Assert.Contains(target.limbs, limb => limb.skinHealth < 100f);
+        Assert.Equal(0.999f, gun.it.condition, 5);
+        Assert.Equal(0.2f, Player.hearingDamage - hearing, 4);
+        Assert.Contains("PLAYINGWITHFIRE", SteamManager.unlocked);
         Assert.Equal(0, gun.rounds[0]);
         Assert.Equal(5, gun.rounds.Count(round => round >= 0) - 1);
         CasingAppearance casing = Object.FindObjectsOfType<CasingAppearance>().Last();
