@@ -163,11 +163,17 @@ namespace NewFirearms
         private float BatteryCharge() => BatteryCells.Charge(magazineBatteries);
 
         /// <summary>
+        /// The trigger does something: not on safe, the slide forward, no tether to retract and
+        /// the action done cycling.
+        /// </summary>
+        private bool CanTrigger() => prop != null && rounds != null && fireMode != FireModes.Safe && !racked && !needsRetraction && gasTime <= 0f;
+
+        /// <summary>
         /// True when a shot would fire now.
         /// </summary>
         public bool IsReady()
         {
-            if (prop == null || rounds == null || fireMode == FireModes.Safe || racked || needsRetraction || gasTime > 0f) return false;
+            if (!CanTrigger()) return false;
             return prop.feedType == FeedKind.Battery
                 ? !string.IsNullOrEmpty(mag) && BatteryCharge() + .000001f >= prop.batteryDrainPerShot
                 : rounds[0] >= 0;
@@ -226,7 +232,7 @@ namespace NewFirearms
         /// </summary>
         internal bool Discharge(Body shooter, Vector2? origin, Limb target = null)
         {
-            if (prop == null || rounds == null || fireMode == FireModes.Safe || racked || needsRetraction || gasTime > 0f) return false;
+            if (!CanTrigger()) return false;
             sbyte index = 0;
             if (prop.feedType == FeedKind.Battery)
             {
