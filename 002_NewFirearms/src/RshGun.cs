@@ -6,6 +6,7 @@ using GunMinigame;
 using HarmonyLib;
 using LiteNetLib.Utils;
 using Newtonsoft.Json;
+using Together;
 using UnityEngine;
 
 namespace NewFirearms
@@ -55,7 +56,6 @@ namespace NewFirearms
         public bool needsRetraction;
         public Vector2 TetherPosition;
         public Transform TetherTarget;
-        private Vector2Int? tetherBlock;
         private LineRenderer tetherLine;
         private int burstLeft;
         private Body lastShooter;
@@ -121,7 +121,7 @@ namespace NewFirearms
                 if (localHolder && triggerPressed && fireMode == FireModes.FullAuto && Time.time >= nextClientShotState)
                 {
                     nextClientShotState = Time.time + prop.desiredGasTime;
-                    RequestHost(8, writer => { writer.Put(BarrelPosition().x); writer.Put(BarrelPosition().y); });
+                    RequestHost(8, writer => writer.Put(BarrelPosition()));
                 }
                 return;
             }
@@ -194,8 +194,7 @@ namespace NewFirearms
             triggerPressed = true;
             if (RequestHost(0, writer =>
             {
-                writer.Put(BarrelPosition().x);
-                writer.Put(BarrelPosition().y);
+                writer.Put(BarrelPosition());
                 writer.Put(overrideCartridge);
             })) return;
             lastShooter = shooter;
@@ -586,14 +585,14 @@ namespace NewFirearms
         internal void AttachTether(Transform projectile, Vector2 position) => ApplyTetherState(true, position, projectile);
 
         /// <summary>
-        /// Sets the tether: off, or to a point that follows a target or sits on a world block.
+        /// Sets the tether: off, or to a point that follows a target or sits on a world block (the
+        /// block only anchors the point, which TetherPosition holds).
         /// </summary>
         public void ApplyTetherState(bool attached, Vector2 position, Transform target = null, Vector2Int? block = null)
         {
             needsRetraction = attached;
             TetherPosition = position;
             TetherTarget = attached ? target : null;
-            tetherBlock = attached ? block : null;
         }
 
         public void GetJamState(out byte kind, out ushort rounds, out sbyte halfPeriod)
