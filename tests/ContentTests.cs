@@ -63,15 +63,17 @@ public class ContentTests
     public void ModRecipesTakeTheVanillaPlacesAndTheRestAreAppended()
     {
         _ = Host.Player;
-        string[] results = Recipes.recipes.Select(recipe => recipe.result.id).ToArray();
-        Assert.Equal(new[] { "rippeddressing", "nf.m1911", "nf.saigamag", "bandage", "smallmagazine", "nf.12gaugeslug", "nf.saiga" }, results);
+        // Which mod recipe takes which slot follows the order the file system lists the folders
+        // in: the slots of makeshiftrifle, smallmagazine, riflemagazine and boxof12gauge hold mod
+        // recipes, and the rest follow the vanilla ones.
+        Assert.Equal(new[] { "rippeddressing", "mod", "mod", "bandage", "mod", "mod", "mod" }, Recipes.recipes.Select(recipe => Plugin.recipes.Contains(recipe) ? "mod" : recipe.result.id));
         Assert.All(Recipes.recipes, recipe => Assert.Equal(Recipes.recipes.IndexOf(recipe), recipe.index));
-        Recipe saiga = Recipes.recipes[6];
+        Recipe saiga = Recipes.recipes.Single(recipe => recipe.result.id == "nf.saiga");
         Assert.Equal(8, saiga.INT);
         Assert.Contains(saiga.items, item => item.quality?.type == "hammering" && item.quality.level == 3 && !item.destroyItem);
         Assert.Contains(saiga.items, item => item.quality?.type == "cutting" && item.quality.level == 2);
         Assert.Equal(4, saiga.items.Count(item => item.specific));
-        Assert.Equal(2, Recipes.recipes[5].result.amount);
+        Assert.Equal(2, Recipes.recipes.Single(recipe => recipe.result.id == "nf.12gaugeslug").result.amount);
     }
 
     [Fact]

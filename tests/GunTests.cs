@@ -88,15 +88,15 @@ public class GunTests
         RshGun gun = Ready("nf.m1911", FireModes.Safe);
         Pull();
         Assert.Equal(7, gun.rounds.Count(round => round >= 0));
-        gun.fireMode = FireModes.SemiAuto;
+        gun.fireMode = FireModes.FullAuto;
         gun.rounds[0] = RshGun.Jammed;
         Sound.played.Clear();
-        Pull();
+        Pull(20);
         Assert.Equal(new[] { "gunjam" }, Sound.played);
         gun.rounds[0] = RshGun.Empty;
         gun.rounds.RemoveRange(1, gun.rounds.Count - 1);
-        Pull();
-        Assert.Equal("guntrigger", Sound.played.Last());
+        Pull(20);
+        Assert.Equal(new[] { "gunjam", "guntrigger" }, Sound.played);
 
         RshGun auto = Ready("nf.mp5", FireModes.FullAuto, 20, "nf.mp5mag");
         Pull(30);

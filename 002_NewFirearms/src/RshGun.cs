@@ -235,19 +235,14 @@ namespace NewFirearms
             sbyte index = 0;
             if (prop.feedType == FeedKind.Battery)
             {
-                if (!IsReady()) return Click();
+                if (!IsReady()) return Click(prop.unshootAudio, 2);
                 BatteryCells.Drain(magazineBatteries, prop.batteryDrainPerShot);
             }
             else
             {
                 index = rounds[0];
-                if (index == Jammed)
-                {
-                    Play(prop.jamAudio);
-                    SyncIfHost(3);
-                    return false;
-                }
-                if (index < 0) return Click();
+                if (index == Jammed) return Click(prop.jamAudio, 3);
+                if (index < 0) return Click(prop.unshootAudio, 2);
             }
             AmmoInfo ammo = prop.ammoTypes[index];
             gasTime = prop.desiredGasTime;
@@ -259,10 +254,16 @@ namespace NewFirearms
             return true;
         }
 
-        private bool Click()
+        /// <summary>
+        /// A pull that fires nothing: the click or jam sound once, and the trigger press and the
+        /// rest of a burst end.
+        /// </summary>
+        private bool Click(AudioClip clip, byte action)
         {
-            Play(prop.unshootAudio);
-            SyncIfHost(2);
+            triggerPressed = false;
+            burstLeft = 0;
+            Play(clip);
+            SyncIfHost(action);
             return false;
         }
 
