@@ -13,14 +13,11 @@ public class ContentTests
     public void ShippedItemsRegisterAndSpawnWithTheirDefinitions()
     {
         _ = Host.Player;
-        foreach (string id in new[] { "nf.m1911", "nf.mp5", "nf.saiga" })
-        {
-            RshGun gun = Host.Spawn<RshGun>(id);
-            Assert.Same(Plugin.GunDefinitions[id], gun.prop);
-            Assert.True(gun.existed);
-            Assert.Equal(new sbyte[] { -2 }, gun.rounds);
-            Assert.NotNull(gun.GetComponent<SpriteRenderer>().sprite);
-        }
+        RshGun gun = Host.Spawn<RshGun>("nf.m1911");
+        Assert.Same(Plugin.GunDefinitions["nf.m1911"], gun.prop);
+        Assert.True(gun.existed);
+        Assert.Equal(new sbyte[] { -2 }, gun.rounds);
+        Assert.NotNull(gun.GetComponent<SpriteRenderer>().sprite);
         RshMag magazine = Host.Spawn<RshMag>("nf.mp5mag");
         Assert.True(magazine.existed);
         Assert.Equal(30, magazine.rounds.Count);

@@ -189,7 +189,7 @@ public class CourseTests
             Assert.False(Player.forceWalk);
             Assert.Null(Player.GetWearableBySlotID("torsofront"));
             Assert.Empty(Enemies());
-            Assert.Empty(UnityEngine.Object.FindObjectsOfType<Item>().Where(item => item.id != "casing"));
+            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Item>(), item => item.id != "casing");
 
             Pressable("dismiss").onClick.Invoke();
             EngineLoop.RunFrame();

@@ -26,7 +26,6 @@ namespace NewFirearms
         public MagJson prop;
         [JsonProperty("rounds")] public List<sbyte> rounds;
         [JsonProperty("batteries")] public List<BatteryCell> batteries = new List<BatteryCell>();
-        private string lastSent;
 
         protected override string ActionMessageName => ActionMessageId;
         protected override float SyncRate => Plugin.sett.magSyncRate;
@@ -157,17 +156,14 @@ namespace NewFirearms
         }
 
         /// <summary>
-        /// Sends rounds, action and cells as MagazineNetwork.ClientSync reads them; unchanged state
-        /// is only sent when forced.
+        /// Sends rounds, action and cells as MagazineNetwork.ClientSync reads them; every call
+        /// sends, forced or not.
         /// </summary>
         internal void SyncIfHost(byte action = 0, bool force = false)
         {
             if (!Plugin.MultiplayerActive || !Plugin.IsHost() || !existed || prop == null || rounds == null || rounds.Count == 0) return;
-            string state = string.Join(",", rounds) + "|" + string.Join(",", batteries.Select(cell => cell.id + ":" + cell.charge));
-            if (!force && action == 0 && state == lastSent) return;
             NetDataWriter writer = CreateWriter(SyncMessageId, true);
             if (writer == null) return;
-            lastSent = state;
             writer.Put((ushort)rounds.Count);
             foreach (sbyte round in rounds) writer.Put(round);
             writer.Put(action);

@@ -22,7 +22,6 @@ namespace Together
         public override int GetHashCode() => value;
         public static bool operator ==(knetid a, knetid b) => a.value == b.value;
         public static bool operator !=(knetid a, knetid b) => a.value != b.value;
-        public override string ToString() => "#" + value;
     }
 
     public enum NetmsgId : ushort { Named, PlayerBodyShoot, Client_PlayerBodyShoot_Relay, GunRack, GunEjectMag, GunToggleSafety, NewGO }
@@ -70,8 +69,6 @@ namespace Together
             body = player?.netBody;
             return player != null && body != null;
         }
-
-        public override string ToString() => name + " " + clientId;
     }
 
     public static class ServerMain

@@ -21,11 +21,6 @@ public sealed class Animator : Behaviour
 {
     private Dictionary<string, float> floats = new Dictionary<string, float>();
 
-    internal override void ResetClone()
-    {
-        floats = new Dictionary<string, float>(floats);
-    }
-
     public float GetFloat(string name) => floats.TryGetValue(name, out float v) ? v : 0f;
     public void SetFloat(string name, float value) => floats[name] = value;
 }

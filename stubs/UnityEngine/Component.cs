@@ -92,7 +92,6 @@ public class MonoBehaviour : Behaviour
         messages = Messages.For(GetType());
         behaviours.Add(this);
     }
-    internal override void ResetClone() => awoken = started = notified = false;
 
     internal object Call(int message) => messages[message] == null ? null : Messages.Call(messages[message], this);
 

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Debug, PlayerPrefs, LayerMask and RequireComponent.
+// Stand-in for the Unity engine: Debug, PlayerPrefs and LayerMask.
 using System;
 using System.Collections.Generic;
 
@@ -58,18 +58,5 @@ public struct LayerMask
             if (layer >= 0) mask |= 1 << layer;
         }
         return mask;
-    }
-}
-
-// AddComponent adds the required components first.
-[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-public sealed class RequireComponent : Attribute
-{
-    public Type m_Type0, m_Type1, m_Type2;
-    public RequireComponent(Type requiredComponent, Type requiredComponent2 = null, Type requiredComponent3 = null)
-    {
-        m_Type0 = requiredComponent;
-        m_Type1 = requiredComponent2;
-        m_Type2 = requiredComponent3;
     }
 }

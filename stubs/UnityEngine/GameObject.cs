@@ -88,9 +88,6 @@ public sealed class GameObject : Object
     public Component AddComponent(Type componentType)
     {
         if (typeof(Transform).IsAssignableFrom(componentType)) return GetComponent(componentType);
-        foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-            foreach (Type t in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
-                if (t != null && GetComponent(t) == null) AddComponent(t);
         var c = (Component)Activator.CreateInstance(componentType, true);
         Attach(c);
         if (IsLive) (c as MonoBehaviour)?.Wake();

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine;
@@ -55,30 +54,21 @@ public class Object
     public static T[] FindObjectsOfType<T>() where T : Object => all.ToArray().OfType<T>().Where(o => !o.destroyed && o.InScene).ToArray();
     public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, position, rotation);
+    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, position, rotation);
 
     // A GameObject is copied with its children and components (member-wise), then woken as a scene object.
-    private static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation)
+    private static Object Clone(Object original, Vector3? position, Quaternion? rotation)
     {
         if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
         GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-        if (source is null)
-        {
-            var copy = (Object)original.MemberwiseClone();
-            copy.Register();
-            copy.ResetClone();
-            copy.name = original.name + "(Clone)";
-            return copy;
-        }
         var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
         GameObject root = CloneTree(source, map);
         root.name = source.name + "(Clone)";
         root.ownScene = SceneManager.GetActiveScene();
         Transform t = root.transform, s = source.transform;
-        if (parent is not null) t.Link(parent);
-        else { t.localPosition = s.position; t.localRotation = s.rotation; t.localScale = s.lossyScale; }
+        t.localPosition = s.position;
+        t.localRotation = s.rotation;
         if (position.HasValue) { t.position = position.Value; t.rotation = rotation.Value; }
-        foreach (Object clone in map.Values) if (clone is MonoBehaviour) Rebind(clone, map);
         if (root.IsLive) root.Activate();
         return map[original];
     }
@@ -94,31 +84,11 @@ public class Object
         {
             var copy = (Component)c.MemberwiseClone();
             copy.Register();
-            copy.ResetClone();
+            if (copy is Transform transform) { transform.parentRaw = null; transform.children = new List<Transform>(); }
             map[c] = go.Attach(copy);
         }
         go.transform = (Transform)map[source.transform];
         foreach (Transform child in source.transform.children) CloneTree(child.gameObject, map).transform.Link(go.transform);
         return go;
     }
-
-    private static readonly Dictionary<Type, FieldInfo[]> objectFields = new Dictionary<Type, FieldInfo[]>();
-
-    // Fields that point into the copied hierarchy are pointed at the copy's counterpart.
-    private static void Rebind(Object clone, Dictionary<Object, Object> map)
-    {
-        Type type = clone.GetType();
-        if (!objectFields.TryGetValue(type, out FieldInfo[] fields))
-        {
-            var found = new List<FieldInfo>();
-            for (Type t = type; t != typeof(MonoBehaviour); t = t.BaseType)
-                found.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                    .Where(f => typeof(Object).IsAssignableFrom(f.FieldType)));
-            objectFields[type] = fields = found.ToArray();
-        }
-        foreach (FieldInfo f in fields)
-            if (f.GetValue(clone) is Object value && map.TryGetValue(value, out Object counterpart)) f.SetValue(clone, counterpart);
-    }
-
-    internal virtual void ResetClone() { }
 }

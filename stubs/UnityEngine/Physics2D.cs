@@ -18,16 +18,9 @@ public sealed class Rigidbody2D : Component
         get => transform.position;
         set => transform.position = new Vector3(value.x, value.y, transform.position.z);
     }
-    public float rotation
-    {
-        get => transform.eulerAngles.z;
-        set => transform.rotation = Quaternion.Euler(0f, 0f, value);
-    }
     public Vector2 velocity { get; set; }
-    public float angularVelocity { get; set; }
     public float gravityScale { get; set; } = 1f;
     public float drag { get; set; }
-    public float angularDrag { get; set; } = 0.05f;
     public bool simulated { get; set; } = true;
     public RigidbodyType2D bodyType { get; set; }
     public bool freezeRotation { get; set; }
@@ -46,9 +39,6 @@ public sealed class Rigidbody2D : Component
             }
             rb.velocity = v;
             rb.position += v * dt;
-            if (rb.freezeRotation) { rb.angularVelocity = 0f; continue; }
-            rb.angularVelocity *= 1f / (1f + rb.angularDrag * dt);
-            if (rb.angularVelocity != 0f) rb.rotation += rb.angularVelocity * dt;
         }
     }
 }
@@ -63,17 +53,9 @@ public class Collider2D : Behaviour
     public Vector2 offset { get; set; }
     public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>(true);
 
-    // The shape's size before scale; every collider is queried as its world-space axis-aligned box.
+    // The shape's size; every collider is queried as its world-space axis-aligned box.
     internal virtual Vector2 LocalSize => Vector2.zero;
-    public Bounds bounds
-    {
-        get
-        {
-            Vector3 s = transform.lossyScale;
-            var scaled = Vector2.Scale(LocalSize, new Vector2(Math.Abs(s.x), Math.Abs(s.y)));
-            return new Bounds(transform.TransformPoint(offset), new Vector3(scaled.x, scaled.y, 0f));
-        }
-    }
+    public Bounds bounds => new Bounds(transform.TransformPoint(offset), new Vector3(LocalSize.x, LocalSize.y, 0f));
 
     public Vector2 ClosestPoint(Vector2 position)
     {

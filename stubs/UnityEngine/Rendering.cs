@@ -23,21 +23,14 @@ public sealed class Texture2D : Texture
     public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear = false)
     {
-        Reinitialize(width, height);
+        w = Math.Max(0, width);
+        h = Math.Max(0, height);
+        pixels = new Color32[w * h];
     }
 
     public override int width => w;
     public override int height => h;
 
-    internal override void ResetClone() => pixels = (Color32[])pixels.Clone();
-
-    public bool Reinitialize(int width, int height)
-    {
-        w = Math.Max(0, width);
-        h = Math.Max(0, height);
-        pixels = new Color32[w * h];
-        return true;
-    }
     internal void SetDecoded(int width, int height, Color32[] data)
     {
         w = width;
@@ -61,7 +54,7 @@ public sealed class Texture2D : Texture
 public static class ImageConversion
 {
     // Decodes PNG (and what else StbImageSharp reads) into the texture, bottom row first.
-    public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
+    public static bool LoadImage(this Texture2D tex, byte[] data)
     {
         if (tex == null || data == null || data.Length == 0) return false;
         ImageResult image;
@@ -78,7 +71,6 @@ public static class ImageConversion
         tex.SetDecoded(image.Width, image.Height, pixels);
         return true;
     }
-    public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
 }
 
 public sealed class Sprite : Object
@@ -91,38 +83,15 @@ public sealed class Sprite : Object
         new Sprite { texture = texture };
 }
 
-public sealed class Shader : Object { }
-
 public class Material : Object
 {
-    public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
-    public Material(Material source) { shader = source.shader; color = source.color; name = source.name; }
-
-    public Shader shader { get; set; }
     public Color color { get; set; } = Color.white;
 }
 
 public class Renderer : Component
 {
-    private Material shared, instance;
-
     public bool enabled { get; set; } = true;
-
-    // The first read makes a material of this renderer's own.
-    public Material material
-    {
-        get
-        {
-            if (instance is null)
-            {
-                instance = shared is null ? new Material((Shader)null) { name = "Default-Material" } : new Material(shared);
-                instance.name += " (Instance)";
-                shared = instance;
-            }
-            return instance;
-        }
-        set => shared = instance = value;
-    }
+    public Material material { get; set; }
 }
 
 public sealed class SpriteRenderer : Renderer
@@ -145,8 +114,6 @@ public sealed class LineRenderer : Renderer
         get => positions.Length;
         set => Array.Resize(ref positions, Math.Max(0, value));
     }
-
-    internal override void ResetClone() => positions = (Vector3[])positions.Clone();
 
     public void SetPosition(int index, Vector3 position)
     {

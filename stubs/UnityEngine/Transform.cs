@@ -10,19 +10,11 @@ public class Transform : Component
     internal List<Transform> children = new List<Transform>();
     private Vector3 localPos;
     private Quaternion localRot = Quaternion.identity;
-    private Vector3 localScl = Vector3.one;
 
     internal Transform() { }
 
-    internal override void ResetClone()
-    {
-        parentRaw = null;
-        children = new List<Transform>();
-    }
-
     public Vector3 localPosition { get => localPos; set => localPos = value; }
     public Quaternion localRotation { get => localRot; set => localRot = value; }
-    public Vector3 localScale { get => localScl; set => localScl = value; }
     public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
 
     public Vector3 position
@@ -36,7 +28,6 @@ public class Transform : Component
         set => localRot = parentRaw is null ? value : Quaternion.Inverse(parentRaw.rotation) * value;
     }
     public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-    public Vector3 lossyScale => parentRaw is null ? localScl : Vector3.Scale(parentRaw.lossyScale, localScl);
 
     public Vector3 right => rotation * Vector3.right;
     public Vector3 up => rotation * Vector3.up;
@@ -51,7 +42,7 @@ public class Transform : Component
     {
         if (ReferenceEquals(parent, parentRaw)) return;
         for (Transform t = parent; t is not null; t = t.parentRaw) if (ReferenceEquals(t, this)) return;
-        Vector3 wp = position, ws = lossyScale;
+        Vector3 wp = position;
         Quaternion wr = rotation;
         GameObject g = gameObject;
         bool wasLive = g.IsLive, asset = g.IsAsset, keep = g.Root.dontDestroy;
@@ -62,7 +53,6 @@ public class Transform : Component
         {
             position = wp;
             rotation = wr;
-            localScale = parent is null ? ws : Divide(ws, parent.lossyScale);
         }
         if (wasLive == g.IsLive) return;
         if (wasLive) g.Deactivate(); else g.Activate();
@@ -83,18 +73,15 @@ public class Transform : Component
         return current;
     }
 
-    private static Vector3 Divide(Vector3 a, Vector3 b) =>
-        new Vector3(b.x != 0f ? a.x / b.x : 0f, b.y != 0f ? a.y / b.y : 0f, b.z != 0f ? a.z / b.z : 0f);
-
     public Vector3 TransformPoint(Vector3 point)
     {
-        Vector3 p = localPos + localRot * Vector3.Scale(localScl, point);
+        Vector3 p = localPos + localRot * point;
         return parentRaw is null ? p : parentRaw.TransformPoint(p);
     }
     public Vector3 InverseTransformPoint(Vector3 point)
     {
         Vector3 p = parentRaw is null ? point : parentRaw.InverseTransformPoint(point);
-        return Divide(Quaternion.Inverse(localRot) * (p - localPos), localScl);
+        return Quaternion.Inverse(localRot) * (p - localPos);
     }
 }
 
