@@ -57,7 +57,7 @@ public class Object
     public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, position, rotation);
 
     // A GameObject is copied with its children and components (member-wise), then woken as a scene object.
-    private static Object Clone(Object original, Vector3? position, Quaternion? rotation)
+    private static Object Clone(Object original, Vector3 position, Quaternion rotation)
     {
         if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
         GameObject source = original as GameObject ?? (original as Component)?.gameObject;
@@ -65,10 +65,8 @@ public class Object
         GameObject root = CloneTree(source, map);
         root.name = source.name + "(Clone)";
         root.ownScene = SceneManager.GetActiveScene();
-        Transform t = root.transform, s = source.transform;
-        t.localPosition = s.position;
-        t.localRotation = s.rotation;
-        if (position.HasValue) { t.position = position.Value; t.rotation = rotation.Value; }
+        root.transform.position = position;
+        root.transform.rotation = rotation;
         if (root.IsLive) root.Activate();
         return map[original];
     }
