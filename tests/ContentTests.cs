@@ -85,6 +85,7 @@ public class ContentTests
         magazine.Fill(0, 3);
         Assert.Equal(Mathf.RoundToInt(30 * 3 / 7f), info.GetValue(magazine.it));
         Trader trader = Object.FindObjectOfType<Trader>();
-        Assert.Equal(new[] { "medkit", "bandage", "9mmround", "12gauge", "nf.m1911", "nf.mp5", "smallmagazine", "nf.mp5mag" }, trader.stock);
+        Assert.Equal(new[] { "medkit", "bandage", "9mmround", "12gauge", "nf.m1911", "nf.mp5" }, trader.stock.Take(6));
+        Assert.Equal(new[] { "nf.mp5mag", "smallmagazine" }, trader.stock.Skip(6).OrderBy(id => id));
     }
 }

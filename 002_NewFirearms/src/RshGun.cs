@@ -210,7 +210,6 @@ namespace NewFirearms
         {
             lastShooter = shooter;
             remoteShotPosition = clientPosition;
-            triggerPressed = true;
             if (overrideCartridge) SyncIfHost();
         }
 

@@ -69,6 +69,8 @@ namespace Together
             body = player?.netBody;
             return player != null && body != null;
         }
+
+        public override string ToString() => name + " #" + clientId.value;
     }
 
     public static class ServerMain

@@ -83,6 +83,7 @@ public class Object
             var copy = (Component)c.MemberwiseClone();
             copy.Register();
             if (copy is Transform transform) { transform.parentRaw = null; transform.children = new List<Transform>(); }
+            if (copy is LineRenderer line) line.positions = (Vector3[])line.positions.Clone();
             map[c] = go.Attach(copy);
         }
         go.transform = (Transform)map[source.transform];

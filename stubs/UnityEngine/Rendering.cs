@@ -102,7 +102,7 @@ public sealed class SpriteRenderer : Renderer
 
 public sealed class LineRenderer : Renderer
 {
-    private Vector3[] positions = new Vector3[0];
+    internal Vector3[] positions = new Vector3[0];
 
     public bool useWorldSpace { get; set; } = true;
     public Color startColor { get; set; } = Color.white;
