@@ -138,6 +138,10 @@ public class CourseTests
             Assert.Equal("Log: The course 'newfirearms.firearmhandlingcourse' is locked.", locked.Last());
             Assert.Null(Tutorial.currentCourse);
             StartCourse();
+            EngineLoop.RunFrame();
+            Player.brainHealth = 0f;
+            EngineLoop.RunFrames(2);
+            Assert.True(Player.alive);
             WalkToSurvival();
             PlayerPrefs.SetFloat(FirearmHandlingCourse.BestTimeKey, 1f);
             EngineLoop.RunFrames(150);

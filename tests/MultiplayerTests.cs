@@ -309,15 +309,19 @@ public class MultiplayerTests
             Assert.Equal((true, 2, GunScript.RoundInChamber.HasBullet, false, false), (proxy.hasMag, proxy.roundsInMag, proxy.roundInChamber, proxy.racked, proxy.safe));
             Assert.True(NetObjectRegistry.announced[new knetid(SyncId(gun))] > 0);
 
-            Sound.played.Clear();
-            Send(NetmsgId.PlayerBodyShoot, writer =>
+            void Shoot(bool recoilOnly) => Send(NetmsgId.PlayerBodyShoot, writer =>
             {
                 writer.Put((ushort)native.clientId);
                 writer.Put(SyncId(gun));
                 writer.Put((Vector2)gun.transform.position);
                 writer.Put(Vector2.right);
-                writer.Put(false);
+                writer.Put(recoilOnly);
             });
+            Sound.played.Clear();
+            Shoot(true);
+            Assert.Equal(3, gun.rounds.Count(slot => slot >= 0));
+            Assert.Empty(Sound.played);
+            Shoot(false);
             Assert.Equal(2, gun.rounds.Count(slot => slot >= 0));
             Assert.Equal(new[] { "gunrifleshot", "gunpistolshot" }, Sound.played);
             Send(NetmsgId.GunRack, writer => writer.Put(true));

@@ -43,7 +43,9 @@ namespace NewFirearms
             previousEscapeCheck = handler.checkForEscape;
             previousForceWalk = trainee.forceWalk;
             initialized = true;
-            handler.forcePlayerAlive = handler.checkForEscape = false;
+            // The trainee is kept alive until survival begins, which allows death.
+            handler.forcePlayerAlive = true;
+            handler.checkForEscape = false;
             trainee.forceWalk = true;
             trainee.skills.AddExp((int)SkillsType.firearms, 1000f);
             // The results object survives scene loads, so one left by an earlier run is removed

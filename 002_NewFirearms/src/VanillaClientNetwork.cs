@@ -202,8 +202,9 @@ internal static class VanillaClientNetwork
         reader.Get(ref direction);
         reader.Get(out bool recoilOnly);
         // Rejects NaN or infinite vectors, directions shorter than about 0.032 (squared length
-        // 0.001), and origins more than 10 units from the gun.
-        if (!Finite(origin) || !Finite(direction) || direction.sqrMagnitude < 0.001f || Vector2.Distance(origin, gun.transform.position) > 10f) return false;
+        // 0.001), origins more than 10 units from the gun, and recoil-only shots, which fire no
+        // round.
+        if (recoilOnly || !Finite(origin) || !Finite(direction) || direction.sqrMagnitude < 0.001f || Vector2.Distance(origin, gun.transform.position) > 10f) return false;
         // Recording an echo before firing lets ConsumeNativeRackEcho drop the next matching rack
         // request rather than apply it.
         gun.RecordNativeRackEcho(body);
