@@ -1,5 +1,4 @@
 using System.Linq;
-using CUCoreLib;
 using GunMinigame;
 using HarmonyLib;
 using UnityEngine;

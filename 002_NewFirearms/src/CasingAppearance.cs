@@ -1,6 +1,5 @@
 using CUCoreLib.Helpers;
 using System.Collections.Generic;
-using System.Linq;
 using LiteNetLib;
 using LiteNetLib.Utils;
 using Newtonsoft.Json;

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using HarmonyLib;
-using Newtonsoft.Json;
-using UnityEngine;
 
 namespace NewFirearms {
 	internal sealed class ConfigValidationException : Exception {

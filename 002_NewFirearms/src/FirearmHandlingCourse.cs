@@ -1,12 +1,9 @@
-using CUCoreLib;
 using CUExpansionMod.CUScripts;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.SceneManagement;
 
 namespace NewFirearms
 {

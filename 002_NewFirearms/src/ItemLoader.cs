@@ -1,15 +1,10 @@
-using BepInEx;
-using HarmonyLib;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 using CUCoreLib.Helpers;
-using GunMinigame;
-using System.IO.Compression;
 
 namespace NewFirearms
 {

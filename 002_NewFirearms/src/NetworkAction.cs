@@ -1,4 +1,3 @@
-using GunMinigame;
 using Together;
 using UnityEngine;
 

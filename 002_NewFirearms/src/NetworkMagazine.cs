@@ -1,14 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection.Emit;
-using CUCoreLib.Helpers;
-using GunMinigame;
 using HarmonyLib;
 using LiteNetLib.Utils;
-using Newtonsoft.Json;
 using Together;
 using UnityEngine;
-using Utils = GunMinigame.Utils;
 
 namespace NewFirearms;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using GunMinigame;
 using HarmonyLib;
 using Newtonsoft.Json;
 using UnityEngine;

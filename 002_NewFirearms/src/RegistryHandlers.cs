@@ -1,14 +1,7 @@
-using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
-using BepInEx;
-using CUCoreLib.Helpers;
-using CUCoreLib.Registries;
 using GunMinigame;
-using HarmonyLib;
 using Newtonsoft.Json;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace NewFirearms;
 

@@ -2,7 +2,6 @@ using LiteNetLib;
 using LiteNetLib.Utils;
 using HarmonyLib;
 using Together;
-using UnityEngine;
 
 namespace NewFirearms
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using CUCoreLib;
 using CUCoreLib.Data;
 using CUCoreLib.Registries;
 using HarmonyLib;
