@@ -6,7 +6,7 @@ using UnityEngine;
 namespace NewFirearms
 {
     [HarmonyPatch(typeof(Body), "UseItemInHand")]
-    public class BodyPatch1
+    public class UseItemInHandPatch
     {
         /// <summary>
         /// Takes over item use only for held "gun"-tagged items with an RshGun. Everything else
@@ -49,7 +49,7 @@ namespace NewFirearms
     }
 
     [HarmonyPatch(typeof(Body), "CanCombine")]
-    public class BodyPatch2
+    public class CanCombinePatch
     {
         public static bool Prefix(Body __instance, ref bool __result, Item it1, Item it2)
         {
@@ -81,7 +81,7 @@ namespace NewFirearms
 
     [HarmonyPatch(typeof(Body), nameof(Body.CombineItems))]
     [HarmonyAfter(new[] { "CasualtiesMP" })]
-    public class BodyPatch3
+    public class CombineItemsPatch
     {
         public static bool Prefix(Body __instance, Item it1, Item it2, bool __runOriginal = true)
         {

@@ -59,19 +59,19 @@ internal static class GuardPistolDropPatch
         var hasMagField = AccessTools.Field(typeof(GunScript), nameof(GunScript.hasMag));
         var magazineRoundsField = AccessTools.Field(typeof(GunScript), nameof(GunScript.roundsInMag));
         var chamberField = AccessTools.Field(typeof(GunScript), nameof(GunScript.roundInChamber));
-        int leverIndex = code.FindIndex(instruction => instruction.StoresField(hasMagField));
+        int hasMagIndex = code.FindIndex(instruction => instruction.StoresField(hasMagField));
         int magazineIndex = code.FindIndex(instruction => instruction.StoresField(magazineRoundsField));
         int chamberIndex = code.FindIndex(instruction => instruction.StoresField(chamberField));
         // The pistol is the last object created before its hasMag field is assigned.
-        int pistolIndex = leverIndex < 0 ? -1 : code.FindLastIndex(leverIndex,
+        int pistolIndex = hasMagIndex < 0 ? -1 : code.FindLastIndex(hasMagIndex,
             instruction => instruction.Calls(create));
         // The rewrite needs this exact shape: Create, then dup, then ldarg.0 and the guard's ammo
         // load two steps later, with the hasMag, roundsInMag and roundInChamber stores in that
         // order. Any mismatch leaves Die unchanged.
-        if (pistolIndex < 0 || ammo == null || pistolIndex + 4 >= leverIndex ||
+        if (pistolIndex < 0 || ammo == null || pistolIndex + 4 >= hasMagIndex ||
             code[pistolIndex + 1].opcode != System.Reflection.Emit.OpCodes.Dup ||
             code[pistolIndex + 3].opcode != System.Reflection.Emit.OpCodes.Ldarg_0 ||
-            !code[pistolIndex + 4].LoadsField(ammo) || magazineIndex <= leverIndex ||
+            !code[pistolIndex + 4].LoadsField(ammo) || magazineIndex <= hasMagIndex ||
             chamberIndex <= magazineIndex)
         {
             Debug.LogWarning("[NewFirearms] Could not find the guard's pistol initialization.");

@@ -569,8 +569,8 @@ namespace NewFirearms
             {
                 // Side and enemy type both follow the parity of i + wave. With two types, each
                 // type therefore always spawns on the same side, 9 to 16 units away.
-                var q = (i + wave) % 2 == 0 ? 1f : -1f;
-                var ground = FindFloor((Vector2)trainee.transform.position + Vector2.right * q * UnityEngine.Random.Range(9f, 16f));
+                var side = (i + wave) % 2 == 0 ? 1f : -1f;
+                var ground = FindFloor((Vector2)trainee.transform.position + Vector2.right * side * UnityEngine.Random.Range(9f, 16f));
                 var obj = Spawn(EnemyTypes[(i + wave) % EnemyTypes.Length], ground + Vector2.up * 3.3f);
                 var entity = obj.GetComponent<BuildingEntity>() ??
                     throw new InvalidOperationException("[NewFirearms] Course enemy has no BuildingEntity: " + obj.name);

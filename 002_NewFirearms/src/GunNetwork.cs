@@ -98,7 +98,7 @@ namespace NewFirearms {
             }
             // The action byte is read here in wire order. It is only interpreted after the jam,
             // battery, tether, flashlight, chamber and laser fields that follow it have been read.
-            reader.Get(out byte gotSomething);
+            reader.Get(out byte lastAction);
             ReadJamState(gun, reader);
 
             List<BatteryCell> batteryState = BatteryNetwork.Read(reader);
@@ -111,37 +111,37 @@ namespace NewFirearms {
 
             // The high bit marks a cleared jam, and after masking it off the low seven bits are
             // the action code. Example: 0x81 gives jamCleared true and code 1.
-            bool jamCleared = (gotSomething & 0x80) != 0;
-            gotSomething = (byte)(gotSomething & ~0x80);
+            bool jamCleared = (lastAction & 0x80) != 0;
+            lastAction = (byte)(lastAction & ~0x80);
 
             // A jam clear never comes with the remove-mag sound, even when the magazine went away
             // in the same update.
-            if (!jamCleared && (magRequiresUpdate || 1 == gotSomething)) {
+            if (!jamCleared && (magRequiresUpdate || 1 == lastAction)) {
                 Sound.Play(gun.prop.removeMagAudio, gun.transform.position, PlayerCamera.main.body.HoldingItem(gunItem));
             }
 
             // Code 5 is not handled in this chain. It only picks the rack or unrack sound below,
             // and only when the racked state flipped. Code 6 plays the rack sound whatever the
             // state.
-            if (2 == gotSomething) {
+            if (2 == lastAction) {
                 Sound.Play(gun.prop.unshootAudio, gun.transform.position, PlayerCamera.main.body.HoldingItem(gunItem));
-            } else if (3 == gotSomething) {
+            } else if (3 == lastAction) {
                 Sound.Play(gun.prop.jamAudio, gun.transform.position, PlayerCamera.main.body.HoldingItem(gunItem));
-            } else if (4 == gotSomething) {
+            } else if (4 == lastAction) {
                 Sound.Play(gun.prop.loadRoundAudio, gun.transform.position, PlayerCamera.main.body.HoldingItem(gunItem));
-            } else if (6 == gotSomething) {
+            } else if (6 == lastAction) {
                 Sound.Play(gun.prop.rackAudio, gun.transform.position, PlayerCamera.main.body.HoldingItem(gunItem));
-            } else if (7 == gotSomething) {
+            } else if (7 == lastAction) {
                 Sound.Play("flashlighttoggle", gun.transform.position, PlayerCamera.main.body.HoldingItem(gunItem));
             }
 
             if (racked && !gun.racked) {
                 updateSprite = true;
-                if (5 == gotSomething)
+                if (5 == lastAction)
                     Sound.Play(gun.prop.rackAudio, gun.transform.position, PlayerCamera.main.body.HoldingItem(gunItem));
             } else if (!racked && gun.racked) {
                 updateSprite = true;
-                if (5 == gotSomething)
+                if (5 == lastAction)
                     Sound.Play(gun.prop.unrackAudio, gun.transform.position, PlayerCamera.main.body.HoldingItem(gunItem));
             }
             gun.racked = racked;
@@ -298,10 +298,10 @@ namespace NewFirearms {
                 // The body is pushed against the gun's right axis, with the sign flipped when
                 // isRight is false. Example: recoil 2 facing right subtracts 2 × right from the
                 // velocity.
-                float negativeOrPositive = slot.body.isRight ? 1f : -1f;
+                float facing = slot.body.isRight ? 1f : -1f;
 
-                slot.body.rb.velocity -= (Vector2)gun.transform.right * negativeOrPositive * gunRecoil;
-                slot.body.lastTimeStepVelocity -= (Vector2)gun.transform.right * negativeOrPositive * gunRecoil;
+                slot.body.rb.velocity -= (Vector2)gun.transform.right * facing * gunRecoil;
+                slot.body.lastTimeStepVelocity -= (Vector2)gun.transform.right * facing * gunRecoil;
                 // The animator angle gets eight times the sent angle, e.g. 0.5 adds 4 to
                 // "gunangle".
                 slot.body.armsAnimator.SetFloat("gunangle", slot.body.armsAnimator.GetFloat("gunangle") + gunAngle * 8);

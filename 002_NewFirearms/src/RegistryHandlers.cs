@@ -127,22 +127,22 @@ public class LaserPointer : MonoBehaviour, ILaser
     public void Update()
     {
         // In a slot whose body is not facing right, cast to the left instead.
-        var siden = 1f;
+        var side = 1f;
         InventorySlot slot;
         if (null != transform.parent
             && transform.parent.TryGetComponent(out slot)
             && !slot.body.isRight)
-            siden = -1f;
+            side = -1f;
 
         // Physics2D.RaycastAll returns hits sorted by distance, so the first match below is the
         // nearest.
-        var raycastHit2D =
-            Physics2D.RaycastAll(transform.position, transform.right * siden, 200f,
+        var hits =
+            Physics2D.RaycastAll(transform.position, transform.right * side, 200f,
                 LayerMask.GetMask("Ground", "Body", "Limb", "Descriptor"));
         var hitFound = false;
         // Skip the gun's own collider, unhittable buildings, and the body or limb holding this
         // item, so the holder never stops the beam. Anything on layer 6 also counts as a hit.
-        foreach (var t in raycastHit2D)
+        foreach (var t in hits)
             if (t.collider != coll &&
                 (t.collider.TryGetComponent(out BuildingEntity entity) && !entity.cantHit ||
                  t.collider.TryGetComponent(out Body body) && !body.HoldingItem(it) ||

@@ -150,8 +150,8 @@ internal static class VanillaClientNetwork
         var tracker = gun.GetMpTracker(false) as SyncInfoGameObjectTracker;
         if (tracker == null) return;
         knetid shooter = ScavPlayer.GetClientIdFromBody(body);
-        Enum read = NetmsgId.Client_PlayerBodyShoot_Relay;
-        NetDataWriter packet = Net.CreateWriter(ref read);
+        Enum messageId = NetmsgId.Client_PlayerBodyShoot_Relay;
+        NetDataWriter packet = Net.CreateWriter(ref messageId);
         // Layout is ushort shooter, ushort item sync id, Vector2 origin, Vector2 direction.
         // ReceiveShot and SkipNativeShotRelay read the same order.
         packet.Put((ushort)shooter);
@@ -159,10 +159,10 @@ internal static class VanillaClientNetwork
         packet.Put(origin);
         // Facing left mirrors the gun's right axis, so (1,0) becomes (-1,0).
         packet.Put((Vector2)gun.transform.right * (body.isRight ? 1f : -1f));
-        DeliveryMethod out1 = DeliveryMethod.ReliableUnordered;
+        DeliveryMethod delivery = DeliveryMethod.ReliableUnordered;
         // Everyone receives it except the shooter and the host.
         IEnumerable<knetid> recipients = ServerMain.GetListOfClientIdsExceptThisAndHost(shooter);
-        Net.Server_SendToClients(ref out1, ref packet, ref recipients);
+        Net.Server_SendToClients(ref delivery, ref packet, ref recipients);
     }
 
     /// <summary>
