@@ -418,11 +418,10 @@ namespace NewFirearms
             foreach (var turret in handler.turrets)
                 if (turret == null || turret.timeSinceFired < 5f)
                 {
-                    var vanilla = handler;
                     CleanupCourse();
-                    vanilla.escapeSequenceActive = true;
-                    vanilla.EndCourse();
-                    vanilla.StartCourse<EscapeCourse>();
+                    handler.escapeSequenceActive = true;
+                    handler.EndCourse();
+                    handler.StartCourse<EscapeCourse>();
                     return true;
                 }
             return false;

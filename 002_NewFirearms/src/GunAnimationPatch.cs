@@ -19,7 +19,7 @@ namespace NewFirearms
         private static Item HeldCustomGun(Body body)
         {
             Item item = body.GetItem(body.handSlot);
-            return item != null && item.TryGetComponent(out RshGun gun) ? item : null;
+            return item != null && item.TryGetComponent(out RshGun _) ? item : null;
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace NewFirearms {
             reader.Get(out ushort netId);
             reader.Get(out sbyte dirX);
             reader.Get(out sbyte dirY);
-            if (Together.ItemSync.TryGetItem(new knetid(netId), out SyncInfo gunInfo, out Item gunItem) && gunItem != null && gunItem.TryGetComponent(out RshGun gun) && gun.prop != null) {
+            if (ItemSync.TryGetItem(new knetid(netId), out SyncInfo gunInfo, out Item gunItem) && gunItem != null && gunItem.TryGetComponent(out RshGun gun) && gun.prop != null) {
                 gun.ShowEjectionVisual(dirX, dirY);
             }
         }
@@ -101,8 +101,7 @@ namespace NewFirearms {
             reader.Get(out byte lastAction);
             ReadJamState(gun, reader);
 
-            List<BatteryCell> batteryState = BatteryNetwork.Read(reader);
-            gun.SetBatteryState(batteryState);
+            gun.SetBatteryState(BatteryNetwork.Read(reader));
             ReadTetherState(gun, reader);
             // The flashlight stays off on a gun that has none, even if the packet says on.
             gun.FlashlightEnabled = reader.GetBool() && gun.HasFlashlight();

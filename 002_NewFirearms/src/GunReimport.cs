@@ -90,8 +90,8 @@ namespace NewFirearms {
                     // This keeps the selected ammo index, clamped to the new list. Example: index
                     // 3 with two ammo types becomes 1.
                     if (!destroy && previous.minigame != null && next.minigame != null) {
-                        ((GunMinigame.MinigameInfo)next.minigame).dCurrentAmmo = (ushort)System.Math.Min(
-                            ((GunMinigame.MinigameInfo)previous.minigame).dCurrentAmmo, next.ammoTypes.Count - 1);
+                        next.minigame.dCurrentAmmo = (ushort)System.Math.Min(
+                            previous.minigame.dCurrentAmmo, next.ammoTypes.Count - 1);
                     }
                     // The recipe is looked up before and after registration so the new one can
                     // replace the old one in place.
@@ -124,9 +124,9 @@ namespace NewFirearms {
 
                     if (!destroy && reloadsActiveGun && next.minigame != null) {
                         minigame.Show(
-                            (GunMinigame.MinigameInfo)next.minigame,
-                            (GunMinigame.IMinigameGun)activeGun,
-                            (GunMinigame.ILaser)activeGun.GetComponent<LaserPointer>());
+                            next.minigame,
+                            activeGun,
+                            activeGun.GetComponent<LaserPointer>());
                     }
                     Debug.Log(ModLocale.Get(destroy ? "newfirearms.command.reload.destroyed" : "newfirearms.command.reload.success", id, instances.Length));
                 } finally {

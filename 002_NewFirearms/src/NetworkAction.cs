@@ -13,9 +13,9 @@ namespace NewFirearms
         {
             if (canBeFixedWithSwitchingStrictSync)
                 Debug.LogWarning(
-                    $"[NewFirearms] {(object) plr}: {(object) msg}\nThis can be fixing by toggling strictSync in Settings.json");
+                    $"[NewFirearms] {plr}: {msg}\nThis can be fixing by toggling strictSync in Settings.json");
             else
-                Debug.LogWarning($"[NewFirearms] {(object) plr}: {(object) msg}");
+                Debug.LogWarning($"[NewFirearms] {plr}: {msg}");
             plr.Server_DoAlertSingle(ref msg);
         }
     }

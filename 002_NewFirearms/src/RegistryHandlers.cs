@@ -149,7 +149,7 @@ public class LaserPointer : MonoBehaviour, ILaser
                  t.collider.TryGetComponent(out Limb limb) && !limb.body.HoldingItem(it) ||
                  t.collider.gameObject.layer == 6))
             {
-                lr.SetPosition(1, new Vector2(t.distance / 1, 0f));
+                lr.SetPosition(1, new Vector2(t.distance, 0f));
                 hitFound = true;
                 break;
             }
