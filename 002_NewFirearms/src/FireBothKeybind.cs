@@ -147,9 +147,9 @@ internal sealed class GuardPistolContents : MonoBehaviour
             gun.mag = "smallmagazine";
             // Slot 0 must already exist in rounds, and -2 marks an empty slot. Ammo 3 with
             // capacity 8 loads slots 0 to 2, which is three rounds, and leaves slots 3 to 8 empty.
-            gun.rounds[0] = ammo > 0 ? (sbyte)roundIndex : (sbyte)(-2);
+            gun.rounds[0] = ammo > 0 ? (sbyte)roundIndex : RshGun.Empty;
             for (int index = 1; index <= magazine.capacity; index++)
-                gun.rounds.Add(index < ammo ? (sbyte)roundIndex : (sbyte)(-2));
+                gun.rounds.Add(index < ammo ? (sbyte)roundIndex : RshGun.Empty);
         }
 
         gun.racked = false;

@@ -223,7 +223,7 @@ namespace NewFirearms
             var obj = Spawn(Weapons[0], trainee.transform.position);
             yield return WaitForGun(obj);
             var gun = obj.GetComponent<RshGun>();
-            gun.rounds = Enumerable.Repeat((sbyte)-2, gun.prop.internalCapacity).ToList();
+            gun.rounds = Enumerable.Repeat(RshGun.Empty, gun.prop.internalCapacity).ToList();
             gun.mag = "";
             gun.racked = false;
             gun.UpdateSprite();

@@ -43,7 +43,7 @@ internal static class NewDescentsCompatibility
         // Every entry must be -2, the empty-slot marker the unload path pads with, or a valid
         // ammoTypes index.
         return magazine.rounds.All(round =>
-            -2 == round || round >= 0 && round < magazine.prop.ammoTypes.Count);
+            RshGun.Empty == round || round >= 0 && round < magazine.prop.ammoTypes.Count);
     }
 
     internal static void LoadMagazine(Item target, Item source)
@@ -143,7 +143,7 @@ internal static class NewDescentsCompatibility
             }
 
             // Pads to capacity, e.g. 12 rounds in a 30 capacity gives 18 entries of -2.
-            rounds.AddRange(Enumerable.Repeat((sbyte) -2, definition.capacity - currentRounds));
+            rounds.AddRange(Enumerable.Repeat(RshGun.Empty, definition.capacity - currentRounds));
             var spawned = Utils.Create(magazineId, __instance.transform.position);
             var item = spawned.GetComponent<Item>();
             // Condition shows fill, e.g. 12/30 = 0.4.

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using CUCoreLib.Data;
 using CUCoreLib.Registries;
+using GunMinigame;
 using HarmonyLib;
 using LiteNetLib;
 using LiteNetLib.Utils;
@@ -244,7 +245,7 @@ internal static class VanillaClientNetwork
         // The trigger is released so no press carries into the new mode. Safe maps to fireMode 0;
         // otherwise the gun takes the highest of prop.fireModes, which must be non-empty for Max.
         gun!.ReleaseTrigger();
-        gun.fireMode = safe ? (byte)0 : gun.prop.fireModes.Max();
+        gun.fireMode = safe ? FireModes.Safe : gun.prop.fireModes.Max();
         gun.UpdateSprite();
         gun.SyncIfHost(); return false;
     }
@@ -367,7 +368,7 @@ internal sealed class VanillaGunProxy : MonoBehaviour
         bool racked = gun.racked || gun.IsJammed || gun.needsRetraction;
         bool magazine = !string.IsNullOrEmpty(gun.mag);
         int reserve = gun.rounds.Skip(1).Count(round => round >= 0);
-        var chamber = gun.rounds[0] >= 0 ? GunScript.RoundInChamber.HasBullet : gun.rounds[0] == -1 ? GunScript.RoundInChamber.Jammed : GunScript.RoundInChamber.Empty;
+        var chamber = gun.rounds[0] >= 0 ? GunScript.RoundInChamber.HasBullet : gun.rounds[0] == RshGun.Jammed ? GunScript.RoundInChamber.Jammed : GunScript.RoundInChamber.Empty;
         if (gun.prop.feedType == FeedKind.Battery)
         {
             // The 0.000001 margin keeps float error from losing a whole shot. Charge 10 at 2.5 per
@@ -376,7 +377,7 @@ internal sealed class VanillaGunProxy : MonoBehaviour
             chamber = shots > 0 ? GunScript.RoundInChamber.HasBullet : GunScript.RoundInChamber.Empty;
             reserve = Mathf.Max(0, shots - 1);
         }
-        bool safe = gun.fireMode == 0;
+        bool safe = gun.fireMode == FireModes.Safe;
         // The change check runs before the fields are overwritten, so only real changes are
         // published, and only by the host.
         bool changed = native.racked != racked || native.hasMag != magazine || native.roundsInMag != reserve || native.roundInChamber != chamber || native.safe != safe;
