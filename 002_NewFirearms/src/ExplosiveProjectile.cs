@@ -231,17 +231,17 @@ internal static class ExplosiveProjectileNetwork
     {
         if (!Plugin.MultiplayerActive || !Net.IsServer)
             return;
-        var w = Multiplayer.CreateNamedWriter(MessageId);
-        w.Put(projectile.NetworkId);
-        w.Put(alive);
-        w.Put(projectile.Position.x);
-        w.Put(projectile.Position.y);
-        w.Put(projectile.Velocity.x);
-        w.Put(projectile.Velocity.y);
+        var writer = Multiplayer.CreateNamedWriter(MessageId);
+        writer.Put(projectile.NetworkId);
+        writer.Put(alive);
+        writer.Put(projectile.Position.x);
+        writer.Put(projectile.Position.y);
+        writer.Put(projectile.Velocity.x);
+        writer.Put(projectile.Velocity.y);
         // Sequenced delivery drops packets that arrive out of order, so a replica is never
         // corrected back to an older state.
-        var method = LiteNetLib.DeliveryMethod.Sequenced;
-        Net.Server_SendToClients(ref method, ref w, ServerMain.AllClientIdsExceptHost);
+        var delivery = LiteNetLib.DeliveryMethod.Sequenced;
+        Net.Server_SendToClients(ref delivery, ref writer, ServerMain.AllClientIdsExceptHost);
     }
     internal static void Receive(NetDataReader reader)
     {
