@@ -368,7 +368,7 @@ internal sealed class VanillaGunProxy : MonoBehaviour
         bool racked = gun.racked || gun.IsJammed || gun.needsRetraction;
         bool magazine = !string.IsNullOrEmpty(gun.mag);
         int reserve = gun.rounds.Skip(1).Count(round => round >= 0);
-        var chamber = gun.rounds[0] >= 0 ? GunScript.RoundInChamber.HasBullet : gun.rounds[0] == RshGun.Jammed ? GunScript.RoundInChamber.Jammed : GunScript.RoundInChamber.Empty;
+        var chamber = gun.rounds[0] >= 0 ? GunScript.RoundInChamber.HasBullet : gun.IsJammed ? GunScript.RoundInChamber.Jammed : GunScript.RoundInChamber.Empty;
         if (gun.prop.feedType == FeedKind.Battery)
         {
             // The 0.000001 margin keeps float error from losing a whole shot. Charge 10 at 2.5 per
